@@ -1,0 +1,22 @@
+using License.UI.Error;
+using System;
+
+namespace License.UI.Error
+{
+    public static class ConsoleErrorExtension
+    {
+        public static ErrorHandler Console(this ErrorHandler handler)
+        {
+            return handler.Register(new ConsoleHandler());
+        }
+    }
+
+    public class ConsoleHandler : IErrorHandler
+    {
+        public void Handle(Error data, Exception ex)
+        {
+            var body = data.Body(ex);
+            Console.WriteLine($"[{data.Type}] - {data.Header} : {body}");
+        }
+    }
+}
