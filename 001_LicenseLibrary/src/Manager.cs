@@ -139,8 +139,8 @@ public class Manager
             }
 
             var r = registryManager.WriteValue(
-            "Letzteapierneuerung",
-            $"{DateTime.UtcNow:MM/dd/yyyy-HHmmss}"
+            $"{DateTime.UtcNow:MM/dd/yyyy-HHmmss}",
+            "Letzteapierneuerung"
         );
             return r;
         }
@@ -585,7 +585,7 @@ public class Manager
         try
         {
             var registryManager = new RegistryManager(RegistryBase);
-            var registryKey = registryManager.GetRegistryKey(RegistryPath);
+            var registryKey = registryManager.GetRegistryKey([.. RegistryPath, Name]);
             
             if (registryKey != null)
             {

@@ -21,8 +21,8 @@ namespace License.UI.Error
                     return System.Windows.Forms.MessageBoxIcon.Information;
                 case ErrorType.Warning:
                     return System.Windows.Forms.MessageBoxIcon.Warning;
-                // Critical and any unlisted ErrorType value fall back to the error icon.
-                case ErrorType.Critical:
+                // Error and any unlisted ErrorType value fall back to the error icon.
+                case ErrorType.Error:
                 default:
                     return System.Windows.Forms.MessageBoxIcon.Error;
             }

@@ -16,8 +16,8 @@ public class SerilogHandler : IErrorHandler
     {
         switch (type)
         {
-            case ErrorType.Info: Logger.Information(log); break;
-            // Every non-Info type is logged as an error.
+            case ErrorType.Information: Logger.Information(log); break;
+            // Every non-Information type is logged as an error.
             default: Logger.Error(log); break;
         }
     }

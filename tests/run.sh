@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Builds the whole solution and runs the xunit tests under Mono (installs what is missing).
+set -e
+cd "$(dirname "$0")/.."
+SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
+need=""
+command -v mono >/dev/null || need="$need mono-complete"
+command -v xvfb-run >/dev/null || need="$need xvfb"
+command -v python3 >/dev/null || need="$need python3"
+if [ -n "$need" ]; then $SUDO apt-get update -qq && $SUDO env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need; fi
+dotnet build AnhangExporter.slnx -c Release -nologo -v q
+export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$(mktemp -d)}" LANG=de_DE.UTF-8 MONO_IOMAP=all
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+run=(mono "$runner" tests/bin/Release/net48/AnhangExporter.Tests.dll -noshadow)
+if [ -z "${DISPLAY:-}" ]; then xvfb-run -a "${run[@]}"; else "${run[@]}"; fi
