@@ -9,6 +9,17 @@ namespace AnhangExporter.Tests;
 
 public class LicenseLibraryTests : IClassFixture<LicenseServer>
 {
+    /// <summary>A rental licence that only ever lives under the tests' own registry key.</summary>
+    internal static License.Library.License SampleLicense() => new()
+    {
+        Key = "ABCDE-FGHIJ-KLMNO-PQRST-UVWXY", Active = true, CustomerName = "Muster GmbH",
+        CustomerEmail = "info@muster.example", CustomerId = 17, RunsUntil = new DateTime(2027, 3, 31),
+        UpdatesUntil = new DateTime(2028, 1, 5), Major = 5, Minor = 2, Patch = 1, Revision = 9, Erneuert = 1,
+        LicenseType = new LicenseType { LicenseTypeId = 3, Name = "Mietversion", TimeLimited = true },
+        Software = new Software { SoftwareId = 4, Name = "AnhangExporter" },
+        Features = [new LicenseFeature { Id = 8, License = "ABCDE", FeatureId = 4, Amount = 2, Name = "PRO" }],
+    };
+
     private static RegistryKey TestKey() => Registry.CurrentUser.CreateSubKey($@"Software\AnhangExporter.Tests\{Guid.NewGuid():N}");
 
     [Fact]
@@ -49,15 +60,7 @@ public class LicenseLibraryTests : IClassFixture<LicenseServer>
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
         {
-            var lic = new License.Library.License
-            {
-                Key = "ABCDE-FGHIJ-KLMNO-PQRST-UVWXY", Active = true, CustomerName = "Muster GmbH",
-                CustomerEmail = "info@muster.example", CustomerId = 17, RunsUntil = new DateTime(2027, 3, 31),
-                UpdatesUntil = new DateTime(2028, 1, 5), Major = 5, Minor = 2, Patch = 1, Revision = 9, Erneuert = 1,
-                LicenseType = new LicenseType { LicenseTypeId = 3, Name = "Mietversion", TimeLimited = true },
-                Software = new Software { SoftwareId = 4, Name = "AnhangExporter" },
-                Features = [new LicenseFeature { Id = 8, License = "ABCDE", FeatureId = 4, Amount = 2, Name = "PRO" }],
-            };
+            var lic = SampleLicense();
             using var key = TestKey();
             lic.Write(key);
 

@@ -199,7 +199,6 @@ public class Aktivieren : Form {
         // 
         this.TextBoxLizenz.Location = new System.Drawing.Point(12, 77);
         this.TextBoxLizenz.Name = "TextBoxLizenz";
-        this.TextBoxLizenz.PlaceholderText = "XXXXX-XXXXX-XXXXX-XXXXX-XXXXX";
         this.TextBoxLizenz.Size = new System.Drawing.Size(242, 23);
         this.TextBoxLizenz.TabIndex = 9;
         this.TextBoxLizenz.TextChanged += new System.EventHandler(this.TextBoxLizenz_TextChanged);

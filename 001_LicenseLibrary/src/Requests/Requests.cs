@@ -32,6 +32,7 @@ namespace License.Requests
     /// </summary>
     public class RegisterRequest : BaseRequest
     {
+        public int LicenseTypeId { get; set; }
         public string CustomerActivationName { get; set; } = string.Empty;
         public string CustomerEmail { get; set; } = string.Empty;
     }
