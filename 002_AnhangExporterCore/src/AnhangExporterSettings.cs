@@ -92,8 +92,8 @@ namespace AnhangExporter.Core
                 // Same subkey and value name as in Save and Exists; changing one means changing
                 // all three.
                 var r = RegistryData.Read<AnhangExporterSettings>(
-                    subKey: @"SOFTWARE\AnhangExporter",
-                    valueName: "Settings",
+                    path: @"SOFTWARE\AnhangExporter",
+                    key: "Settings",
                     type: RegistrySettingsType.JSON);
 
                 // A successful read that yields null still counts as success and returns defaults,
@@ -125,9 +125,9 @@ namespace AnhangExporter.Core
             try
             {
                 var r = RegistryData.Write(
-                    value: settings,
-                    subKey: @"SOFTWARE\AnhangExporter",
-                    valueName: "Settings",
+                    element: settings,
+                    path: @"SOFTWARE\AnhangExporter",
+                    key: "Settings",
                     type: RegistrySettingsType.JSON);
 
                 // Success only when RegistryData reports it; otherwise its message is passed

@@ -43,10 +43,10 @@ namespace AnhangExporter.Core
         }
 
         /// <summary>
-        /// Backslashes become underscores and colons are dropped, so "C:\Daten\In" gives
-        /// "C_Daten_In".
+        /// Backslashes and slashes become underscores and colons are dropped, so "C:\Daten\In" gives
+        /// "C_Daten_In" and "/srv/in" gives "_srv_in".
         /// </summary>
-        public string GetLogName() => Import?.Replace("\\", "_").Replace(":", "") ?? string.Empty;
+        public string GetLogName() => Import?.Replace("\\", "_").Replace("/", "_").Replace(":", "") ?? string.Empty;
 
         /// <summary>
         /// Never throws: empty input, a rejected path (ArgumentException) or any other error

@@ -1,6 +1,7 @@
 using AnhangExporter.Core.Serialization;
 using AnhangExporter.Core.Tobit;
 using Serilog;
+using Serilog.Core;
 using System.IO.Compression;
 using System.Runtime.Versioning;
 

@@ -15,7 +15,7 @@ namespace AnhangExporter.Core;
 /// instead of throwing, the simple variants let exceptions through.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-public class FileErweiterung
+public static class FileErweiterung
 {
     /// <summary>
     /// Checks the directory part against the invalid path characters and the name part against the
@@ -44,7 +44,7 @@ public class FileErweiterung
     /// Gets a suitable filename that doesnt exist
     /// </summary>
     /// <returns>Returns true if a usable filename was found, the suitable filename and a status message</returns>
-    public static (bool, string, string) FindSuitableFileNameOld(string file)
+    public static (bool, string, string) FindSuitableFileNameOld(this string file)
     {
         try
         {

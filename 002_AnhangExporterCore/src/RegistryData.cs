@@ -24,7 +24,7 @@ namespace AnhangExporter.Core
         /// <param name="path">Registry Pfad</param>
         /// <param name="key">Registry Key</param>
         /// <returns>Erfolg, das Objekt, Hinweis</returns>
-        public static (bool, T?, string) Read<T>(string path, string key, RegistrySettingsType type) where T : class
+        public static (bool Success, T? Value, string Message) Read<T>(string path, string key, RegistrySettingsType type) where T : class
         {
             // Returns (success, object, message). The stored value is turned into a string and
             // deserialized as XML or JSON. Unknown types fall back to XML.
@@ -72,7 +72,7 @@ namespace AnhangExporter.Core
         /// <param name="type">XML oder Json</param>
         /// <typeparam name="T">Typ des Objektes</typeparam>
         /// <returns>Erfolg, Hinweis</returns>
-        public static (bool, string) Write<T>(T element, string path, string key, RegistrySettingsType type)
+        public static (bool Success, string Message) Write<T>(T element, string path, string key, RegistrySettingsType type)
         {
             // Unknown types serialize as XML, matching Read<T>, so a value written and read with
             // the same type round-trips.

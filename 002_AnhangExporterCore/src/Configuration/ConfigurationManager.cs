@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Security.Cryptography;
-using AnhangExporter.Core.Models.FileArchiving;
 using AnhangExporter.Core.Configuration;
 using Microsoft.Extensions.Logging;
 

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using AnhangExporter.Core.Validation;
 
 namespace AnhangExporter.Core.Configuration;
 

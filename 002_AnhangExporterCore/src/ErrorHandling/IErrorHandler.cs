@@ -86,8 +86,8 @@ public class IntelligentErrorHandler : IErrorHandler
                 RecoveredErrors: _recoveredErrors,
                 FatalErrors: _fatalErrors,
                 LastError: _lastError,
-                MostCommonException: mostCommonException?.GetType(),
-                SuccessRate: successRate
+                MostCommonExceptionType: mostCommonException?.GetType(),
+                RecoveryRate: successRate
             );
         }
     }

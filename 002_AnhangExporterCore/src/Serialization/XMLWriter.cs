@@ -1,12 +1,12 @@
 using System.Xml.Serialization;
 
 namespace AnhangExporter.Core.Serialization;
-public class XMLWriter
+public static class XMLWriter
 {
     /// <summary>
     /// Serializes as List&lt;T&gt;, the same type ReadList reads back.
     /// </summary>
-    public static (bool success, string info) WriteList<T>(List<T> elemente, string datei)
+    public static (bool success, string info) WriteList<T>(this List<T> elemente, string datei)
     {
         return Write(elemente, datei);
     }
@@ -34,7 +34,7 @@ public class XMLWriter
         }
     }
 
-    public static (bool success, List<T>? data, string info) ReadList<T>(string datei)
+    public static (bool success, List<T>? data, string info) ReadList<T>(this string datei)
     {
         var result = Read<List<T>>(datei);
         if (result.success)

@@ -1,6 +1,5 @@
 using AnhangExporter.Core.Configuration;
 using AnhangExporter.Core.ErrorHandling;
-using AnhangExporter.Core.Helpers;
 using AnhangExporter.Core.Security;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
@@ -9,19 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 
 namespace AnhangExporter.Core.Services;
-
-/// <summary>
-/// Interface for async file processing operations
-/// </summary>
-public interface IAsyncFileProcessor
-{
-    Task<FileProcessingResult> ProcessFileAsync(string sourceFilePath, ProcessingPath processingPath, CancellationToken cancellationToken = default);
-    Task<IEnumerable<FileProcessingResult>> ProcessFilesAsync(IEnumerable<string> sourceFilePaths, ProcessingPath processingPath, CancellationToken cancellationToken = default);
-    IAsyncEnumerable<FileProcessingResult> ProcessDirectoryAsync(string directoryPath, ProcessingPath processingPath, CancellationToken cancellationToken = default);
-    Task<ValidationResult> ValidateFileAsync(string filePath, ProcessingPath processingPath, CancellationToken cancellationToken = default);
-    Task<ProcessingStatus> GetProcessingStatusAsync(string fileId, CancellationToken cancellationToken = default);
-    Task<bool> CancelProcessingAsync(string fileId, CancellationToken cancellationToken = default);
-}
 
 /// <summary>
 /// Asynchronous file processing service with concurrent processing and progress reporting
@@ -179,7 +165,7 @@ public class AsyncFileProcessor : IAsyncFileProcessor, IDisposable
             // Collect successful results even if some failed
             foreach (var task in tasks)
             {
-                if (task.IsCompletedSuccessfully)
+                if (task.Status == TaskStatus.RanToCompletion)
                 {
                     results.Add(task.Result);
                 }

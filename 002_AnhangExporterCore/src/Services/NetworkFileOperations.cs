@@ -100,7 +100,7 @@ public class NetworkFileOperations
     /// <summary>
     /// Copy file with progress reporting and error handling optimized for network paths
     /// </summary>
-    public async Task<(bool Success, string Message)> CopyFileAsync(
+    public async Task<(bool success, string error)> CopyFileAsync(
         string sourcePath,
         string destinationPath,
         bool overwrite = false,

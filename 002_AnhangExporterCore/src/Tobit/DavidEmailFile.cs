@@ -80,10 +80,10 @@ public class DavidEmailFile
             name = Regex.Replace(name, @"[\u0040]+[\u0022]+[\u002A]+[\u002F]+", string.Empty);
 
             l.Add(name);
-            nextoffset = 123 - name.Length;
-            // The next record starts 123 minus the filtered name length after the terminator. With
-            // nothing filtered, records are 208 bytes apart: a 5-byte name at 85 ends at 90, and
-            // the next search starts at 208, reading from 293.
+            nextoffset = 123 - lst.Count;
+            // The next record starts 123 minus the name's byte count after the terminator, so
+            // records are 208 bytes apart: a 5-byte name at 85 ends at 90, and the next search
+            // starts at 208, reading from 293.
             position = sum + nextoffset;
         }
 
