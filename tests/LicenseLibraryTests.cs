@@ -87,6 +87,21 @@ public class LicenseLibraryTests : IClassFixture<LicenseServer>
     }
 
     [Fact]
+    public void Heartbeat_date_is_read_where_it_is_saved()
+    {
+        var name = $"Test-{Guid.NewGuid():N}";
+        var lic = SampleLicense();
+        lic.LicenseType = new LicenseType { LicenseTypeId = 1, Name = "Vollversion" };
+        using (var key = Registry.CurrentUser.CreateSubKey($@"Software\AnhangExporter.Tests\{name}"))
+            lic.Write(key);
+        var manager = new Manager(name, "Software", "AnhangExporter.Tests");
+
+        Assert.True(manager.ShouldSendHeartbeat());
+        manager.SaveHeartbeatDate();
+        Assert.False(manager.ShouldSendHeartbeat());
+    }
+
+    [Fact]
     public void Time_encryption_round_trips_under_german_culture()
     {
         var old = CultureInfo.CurrentCulture;

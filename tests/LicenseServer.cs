@@ -23,12 +23,11 @@ public sealed class LicenseServer : IDisposable
 
     private readonly Process _process;
 
+    public string Url { get; }
+
     public LicenseServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = FreePort();
         _process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepoRoot, "stubs", "license-server", "license_server.py")}\" {port}")
         {
             UseShellExecute = false,
@@ -46,7 +45,17 @@ public sealed class LicenseServer : IDisposable
                 Thread.Sleep(100);
             }
         }
-        APIClient.BaseAddress = $"http://127.0.0.1:{port}/";
+        Url = $"http://127.0.0.1:{port}/";
+        APIClient.BaseAddress = Url;
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public void Dispose() => _process.Kill();

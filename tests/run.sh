@@ -6,7 +6,7 @@ SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
 need=""
 command -v mono >/dev/null || need="$need mono-complete"
 command -v xvfb-run >/dev/null || need="$need xvfb"
-command -v python3 >/dev/null || need="$need python3"
+/usr/bin/python3 -c "import aiosmtpd" 2>/dev/null || need="$need python3 python3-aiosmtpd"
 if [ -n "$need" ]; then $SUDO apt-get update -qq && $SUDO env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need; fi
 dotnet build AnhangExporter.slnx -c Release -nologo -v q
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$(mktemp -d)}" LANG=de_DE.UTF-8 MONO_IOMAP=all

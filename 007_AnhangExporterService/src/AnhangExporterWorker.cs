@@ -100,7 +100,7 @@ namespace AnhangExporter.Service
 
                                     //Prüfen ob Email verschickt werden soll
                                     await ProcessExportResults(job, results);
-                                }, operationName: $"ProcessJob-{job.TobitId}", filePath: job.Pfade?.Import, maxRetries: 3);
+                                }, operationName: $"ProcessJob-{job.TobitId}", filePath: job.Pfade?.Import, maxAttempts: 3);
 
                             // The backlog is logged only after a job finished without an exception
                             // escaping the handler.
@@ -169,9 +169,9 @@ namespace AnhangExporter.Service
         /// <returns></returns>
         private AnhangExporterSettings CheckSettings(Logger log, AnhangExporterSettings settings)
         {
-            // Without a valid licence that includes Advanced, extra export types, original names
+            // Without a valid licence that includes PRO, extra export types, original names
             // and ZIP unpacking are switched off on the settings object itself.
-            if (!(Program._manager?.HasFeature(Features.Advanced) is true &&
+            if (!(Program._manager?.HasFeature((int)Features.PRO) is true &&
                 Program._manager?.IsValid is true))
             {
                 // Only lists with more than one entry are cut, down to the first non-blank type.
@@ -210,7 +210,7 @@ namespace AnhangExporter.Service
         /// <returns></returns>
         private AnhangExporterJob CheckJob(AnhangExporterJob job, AnhangExporterSettings settings)
         {
-            if (!(Program._manager?.HasFeature(Features.Advanced) is true &&
+            if (!(Program._manager?.HasFeature((int)Features.PRO) is true &&
                 Program._manager?.IsValid is true)
                 )
             {
@@ -270,7 +270,7 @@ namespace AnhangExporter.Service
 
                 await _errorHandler.ExecuteWithHandlingAsync(
                     () => { Mail(job.Settings, betreff, inhalt.ToString()); },
-                    operationName: "SendSuccessEmail", maxRetries: 2);
+                    operationName: "SendSuccessEmail", maxAttempts: 2);
             }
 
             // E-Mail bei Export mit Fehlern versenden
@@ -298,7 +298,7 @@ namespace AnhangExporter.Service
 
                 await _errorHandler.ExecuteWithHandlingAsync(
                     () => { Mail(job.Settings, betreff, inhalt.ToString()); },
-                    operationName: "SendErrorEmail", maxRetries: 2);
+                    operationName: "SendErrorEmail", maxAttempts: 2);
             }
         }
 
@@ -362,7 +362,7 @@ namespace AnhangExporter.Service
             //Prüft ob die Index Datei gesperrt ist
             bool file = await FileExtension.LoopWait(
                     () => !FileExtension.IsFileLocked(indexFile),
-                    repetitions: _serviceOptions.Value?.LockedRepetitions ?? 10, waitTime: _serviceOptions.Value?.LockedTimeout ?? 100)
+                    repetitions: _serviceOptions.Value?.LockedRepetitions ?? 10, timemoutMs: _serviceOptions.Value?.LockedTimeout ?? 100)
                 .ConfigureAwait(false);
             // If the index file is still locked after all retries, the whole mail fails with a
             // single error result, and no attachment is processed.
@@ -374,8 +374,8 @@ namespace AnhangExporter.Service
             }
 
             //Prüft einzelne Anhänge
-            DavidEmailFile email = new DavidEmailFile(job.TobitId, job.Pfade.Import);
-            email.Attachements = await email.GetFileAttachments(maxRetries: _serviceOptions.Value?.LockedRepetitions ?? 10, timeOut: _serviceOptions.Value?.LockedTimeout ?? 100);
+            DavidEmailFile email = new DavidEmailFile(job.TobitId, job.Pfade.Import, load: false);
+            email.Attachements = await email.GetFileAttachments(repetitions: _serviceOptions.Value?.LockedRepetitions ?? 10, timeout: _serviceOptions.Value?.LockedTimeout ?? 100);
 
             foreach (var attachment in email.Attachements)
             {
@@ -397,7 +397,7 @@ namespace AnhangExporter.Service
                 //Wartet bis die Anhang Datei nicht mehr gesperrt ist
                 bool fileLocked = await FileExtension.LoopWait(
                         () => !FileExtension.IsFileLocked(attachment.FileInfo?.FullName ?? ""),
-                        repetitions: _serviceOptions.Value?.LockedRepetitions ?? 10, waitTime: _serviceOptions.Value?.LockedTimeout ?? 100)
+                        repetitions: _serviceOptions.Value?.LockedRepetitions ?? 10, timemoutMs: _serviceOptions.Value?.LockedTimeout ?? 100)
                     .ConfigureAwait(false);
                 // A locked attachment fails only itself. The remaining attachments are still
                 // processed.
@@ -432,7 +432,7 @@ namespace AnhangExporter.Service
                 List<string> exportedFiles = new List<string>();
 
                 //Entpackt .zip Dateien und exportiert einzeln
-                if (attachment.OriginalFileType?.Equals(".zip", StringComparison.OrdinalIgnoreCase) ?? false)
+                if ((attachment.OriginalFileType?.Equals(".zip", StringComparison.OrdinalIgnoreCase) ?? false) && job.Settings!.UnpackZip)
                 {
                     string tempDir = FileErweiterung.CreateTempDir();
                     try
@@ -554,9 +554,9 @@ namespace AnhangExporter.Service
                         client.Credentials = new NetworkCredential(settings.MailBenutzer, settings.MailPasswort);
                         client.EnableSsl = settings.UseSSL;
 
-                        // The body is sent as HTML, so CRLF line breaks are turned into <br/> to
-                        // keep the report lines apart.
-                        using (var message = new MailMessage(from, to, betreff, nachricht.Replace("\r\n", "<br/>")))
+                        // The body is sent as HTML, so line breaks are turned into <br/> to keep
+                        // the report lines apart.
+                        using (var message = new MailMessage(from, to, betreff, nachricht.Replace(Environment.NewLine, "<br/>")))
                         {
                             message.IsBodyHtml = true;
                             client.Send(message);

@@ -208,9 +208,10 @@ namespace AnhangExporter.Service
             {
                 var tasks = new[]
                 {
-                    Task.Run(() => ValidateNetRuntime(), cts.Token),
+                    // Runtime and ACL checks are Windows-host steps; elsewhere they count as passed.
+                    Task.Run(() => !OperatingSystem.IsWindows() || ValidateNetRuntime(), cts.Token),
                     Task.Run(() => ValidateDependencies(), cts.Token),
-                    Task.Run(() => EnsureFilePermissions(), cts.Token),
+                    Task.Run(() => !OperatingSystem.IsWindows() || EnsureFilePermissions(), cts.Token),
                     Task.Run(() => TestEventLogAccess(), cts.Token)
                 };
 

@@ -1072,8 +1072,11 @@ namespace AnhangExporter.Service
                 }
                 
                 Log.Information("Sende Heartbeat an API...");
-                await Program._manager.SendHeartbeatAsync();
-                Log.Information("Heartbeat erfolgreich gesendet");
+                if (await Program._manager.SendHeartbeatAsync())
+                {
+                    Program._manager.SaveHeartbeatDate();
+                    Log.Information("Heartbeat erfolgreich gesendet");
+                }
             }
             catch (Exception ex)
             {
