@@ -15,6 +15,7 @@ internal sealed class RunningProcess : IDisposable
         {
             UseShellExecute = false, WorkingDirectory = workingDirectory,
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
         };
         foreach (var (key, value) in environment) info.EnvironmentVariables[key] = value;
         Process = Process.Start(info)!;
@@ -22,6 +23,14 @@ internal sealed class RunningProcess : IDisposable
         Process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         Process.BeginOutputReadLine();
         Process.BeginErrorReadLine();
+    }
+
+    /// <summary>Waits for the end, then for the last output lines.</summary>
+    public bool WaitForExit(int milliseconds)
+    {
+        if (!Process.WaitForExit(milliseconds)) return false;
+        Process.WaitForExit();
+        return true;
     }
 
     public string Output { get { lock (_output) return _output.ToString(); } }

@@ -89,7 +89,7 @@ public class ServiceTests : IClassFixture<LicenseServer>
 
         service.Process.StandardInput.Write('\u0003');
         service.Process.StandardInput.Flush();
-        Assert.True(service.Process.WaitForExit(30000), service.Output);
+        Assert.True(service.WaitForExit(30000), service.Output);
         Assert.Contains("AnhangExporter wird gestoppt!", service.Output);
         Assert.True(RunningProcess.WaitFor(() => smtp.Output.Contains("Subject: AnhangExporter wurde gestoppt")), smtp.Output);
         Assert.True(File.Exists(Path.Combine(app, "logs", "startup.log")));
@@ -101,7 +101,7 @@ public class ServiceTests : IClassFixture<LicenseServer>
         var root = DavidMail.TempDir();
         var app = InstallService(root, $$"""{ "Pfade": [], "XmlDir": "{{Path.Combine(root, "xml")}}" }""");
         using var service = StartService(app, root);
-        Assert.True(service.Process.WaitForExit(60000), service.Output);
+        Assert.True(service.WaitForExit(60000), service.Output);
         Assert.Contains("Keine Import/Export-Pfade konfiguriert", service.Output);
     }
 

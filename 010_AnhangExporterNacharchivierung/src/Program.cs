@@ -274,6 +274,7 @@ namespace AnhangExporter_Nacharchivierung
                                 Error($"Fehler beim kopieren der Datei \"{attachment._Path}\" ({name}) nach \"{export}\".");
 
                                 Error("Detaillierte Fehlerbeschreibung: {ex}", ex);
+                                continue;
                             }
 
                             WrittenFile writtenFile = new WrittenFile() { FileName = Path.GetFileName(attachment._Path), From = attachment._Path, To = suitableFile, Date = DateTime.Now, FileType = Path.GetExtension(attachment.FileName), TobitId = Path.GetFileNameWithoutExtension(attachment._Path) };
@@ -339,7 +340,6 @@ namespace AnhangExporter_Nacharchivierung
 
                 Log.Debug($"Starte Prüfung für Import: \"{import}\" und Export: \"{export}\"");
 
-                int arrayElementPosition = 0;
                 foreach (string file in files)
                 {
                     string filename = Path.GetFileNameWithoutExtension(file);
@@ -377,25 +377,20 @@ namespace AnhangExporter_Nacharchivierung
                             metadatasOfEmlAsList.Add(content);
 
                             //calclulate the next head section
-                            headerPart = 123 - content.Length;
+                            headerPart = 123 - byteList.Count;
                             arrayPosition = headerArrayPosition + headerPart;
                         }
                      
                         string metaFileName = string.Empty;
+                        //Name aus dem eigenen Index des Anhangs: ".$0A" ist Eintrag 10 der Tabelle seiner Mail
+                        int arrayElementPosition = int.TryParse(fileExtension.Replace(".$", ""), System.Globalization.NumberStyles.HexNumber, null, out int index) ? index : int.MaxValue;
                         if (arrayElementPosition < metadatasOfEmlAsList.Count)
                         {
                             metaFileName = metadatasOfEmlAsList.ToArray()[arrayElementPosition];
-                            arrayElementPosition++;
                         }
                         else if (arrayElementPosition == metadatasOfEmlAsList.Count)
                         {
                             metaFileName = "emailcontent" + filename + ".eml";
-                            arrayElementPosition++;
-                        }
-                        else
-                        {
-                            metaFileName = string.Empty;
-                            arrayElementPosition = 0;
                         }
                         if (metaFileName == string.Empty)
                             continue;//Without metadata name the file will be skipped since it is not a mail
@@ -433,7 +428,7 @@ namespace AnhangExporter_Nacharchivierung
                             //Datei verschieben
                             if (fileExtensionIntern == ".zip" && AnhangExporterSettings.UnpackZip && fileExtension != ".$00" && fileExtension.Contains("$"))
                             {
-                                HandleZipFile(newEmlFileName + fileExtension, import, export, exportedFiles, pfad, xmlFile, filename, ref missingAmount, ref errorAmount, ref errorBody, ref rearchivedAmount);
+                                HandleZipFile(filename + fileExtension, import, export, exportedFiles, pfad, xmlFile, filename, ref missingAmount, ref errorAmount, ref errorBody, ref rearchivedAmount);
                             }
                             else
                             {
@@ -494,7 +489,7 @@ namespace AnhangExporter_Nacharchivierung
                     Console.WriteLine("Lizenzprüfung fehlgeschlagen: " + ex.Message);
                 }
 
-                if (!_manager.HasFeature(Types.Features.AnhangExporter) || !_manager.IsValid)
+                if (!_manager.HasFeature((int)Features.PRO) || !_manager.IsValid)
                 {
                     Console.WriteLine($"Die Lizenz gilt nicht für AnhangExporter {Manager.InstalledVersion.Major}. Für diese Version wird ein Lizenz-Upgrade benötigt.");
                     return 0;
@@ -744,7 +739,7 @@ namespace AnhangExporter_Nacharchivierung
                         File.Copy(entry, newfile, true);
                         Log.Information($"Die Datei \"{entry}\" wurde nach \"{newfile}\" verschoben!");
                         //saving in XML
-                        XMLWriter.ListAppend(new WrittenFile() { FileName = file, From = entry, To = newfile, Date = DateTime.Now, FileType = Path.GetExtension(entry), TobitId = Path.GetFileNameWithoutExtension(file) }, xmlFile);
+                        XMLWriter.ListAppend(new WrittenFile() { FileName = Path.GetFileName(file), From = entry, To = newfile, Date = DateTime.Now, FileType = Path.GetExtension(entry), TobitId = Path.GetFileNameWithoutExtension(file) }, xmlFile);
                     }
                     rearchivedAmount += entries.Length;
                 }
