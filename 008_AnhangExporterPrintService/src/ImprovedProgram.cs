@@ -15,7 +15,7 @@ namespace AnhangExporter.PrintService
         private static Mutex? mutex;
 
         [STAThread]
-        private static void MainImproved(string[] args)
+        private static void Main(string[] args)
         {
             // Parse für improved version support
             bool useImprovedVersion = GetUseImprovedVersion(args);

@@ -307,13 +307,12 @@ public class ImprovedTrayApplicationContext : ApplicationContext
                 break;
             case HealthStatus.Degraded:
                 statusText = $"Status: Degraded ({health.Issues.Length} issues)"; statusColor = System.Drawing.Color.Yellow;
-                // NotifyIcon.Text has a length limit and throws when it is exceeded, so the length
-                // of the first issue matters here.
-                trayIcon.Text = "AnhangExporter Print Service - Degraded: " + health.Issues.FirstOrDefault();
+                // NotifyIcon.Text throws above 63 characters, so the tooltip is cut to that length.
+                trayIcon.Text = TrayText("AnhangExporter Print Service - Degraded: " + health.Issues.FirstOrDefault());
                 break;
             case HealthStatus.Unhealthy:
                 statusText = $"Status: Unhealthy ({health.Issues.Length} issues)"; statusColor = System.Drawing.Color.Red;
-                trayIcon.Text = "AnhangExporter Print Service - Unhealthy: " + health.Issues.FirstOrDefault();
+                trayIcon.Text = TrayText("AnhangExporter Print Service - Unhealthy: " + health.Issues.FirstOrDefault());
                 break;
             default:
                 // Unknown status leaves the tray tooltip as it was.
@@ -325,6 +324,8 @@ public class ImprovedTrayApplicationContext : ApplicationContext
         if (health.Issues.Length > 0)
             healthStatusMenuItem.ToolTipText = string.Join("\n", health.Issues);
     }
+
+    private static string TrayText(string text) => text.Length > 63 ? text.Substring(0, 63) : text;
 
     /// <summary>
     /// The timer removes files older than 2 hours. The menu command uses 1 hour.
@@ -348,7 +349,7 @@ public class ImprovedTrayApplicationContext : ApplicationContext
     private void OnViewLogs(object? sender, EventArgs e)
     {
         try
-        { var logsPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath) ?? "", "logs");
+        { var logsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AnhangExporter", "PrintService");
             if (Directory.Exists(logsPath))
             { System.Diagnostics.Process.Start("explorer.exe", logsPath); }
             else

@@ -13,8 +13,8 @@ public class MultiDirectoryWatcher : IDisposable
     private readonly string basePath;
     private readonly Dictionary<string, FileSystemWatcher> watchers;
     private readonly Dictionary<string, string> directoryToPrinter;
-    private readonly HashSet<string> processedFiles;
-    private readonly Dictionary<string, DateTime> fileLastProcessed;
+    protected readonly HashSet<string> processedFiles;
+    protected readonly Dictionary<string, DateTime> fileLastProcessed;
     private FileSystemWatcher? baseWatcher;
 
     public event EventHandler<PrintFileEventArgs>? FileDetected;

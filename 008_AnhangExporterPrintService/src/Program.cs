@@ -5,14 +5,13 @@ namespace AnhangExporter.PrintService
     static class ApplicationConfiguration
     {
         /// <summary>
-        /// Call before any form is created; text rendering and DPI mode cannot be changed after the
-        /// first window exists.
+        /// Call before any form is created; text rendering cannot be changed after the first window
+        /// exists.
         /// </summary>
         public static void Initialize()
         {
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-            System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
         }
     }
 }

@@ -17,7 +17,7 @@ public class TrayApplicationContext : ApplicationContext
 {
     private NotifyIcon trayIcon;
     private MultiDirectoryWatcher fileWatcher;
-    private PrinterService printerService;
+    private ImprovedPrinterService printerService;
     private PrintServiceSettings settings;
     private ContextMenuStrip contextMenu;
     private ToolStripMenuItem autostartMenuItem;
@@ -116,7 +116,7 @@ public class TrayApplicationContext : ApplicationContext
 
     private void InitializeServices()
     {
-        printerService = new PrinterService(settings);
+        printerService = new ImprovedPrinterService(settings, new PrintServiceHealthMonitor("C:\\AnhangExporter-Print"));
         // Must match the folder opened in OnOpenFolder.
         fileWatcher = new MultiDirectoryWatcher("C:\\AnhangExporter-Print");
         fileWatcher.FileDetected += OnFileDetected;

@@ -7,6 +7,7 @@ using AnhangExporter.PrintService.Resilience;
 using AnhangExporter.PrintService.Security;
 using PDFtoPrinter;
 using Serilog;
+using Timer = System.Threading.Timer;
 
 namespace AnhangExporter.PrintService;
 
@@ -721,7 +722,7 @@ public class UnifiedPrintService : IDisposable
             // FileShare.Read allows other readers but fails while another process has the file
             // open for writing.
             using var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            var hashBytes = await sha256.ComputeHashAsync(fileStream);
+            var hashBytes = sha256.ComputeHash(fileStream);
             // Produces 64 lowercase hex characters, the key format used by fileHashTracker.
             return BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
         }

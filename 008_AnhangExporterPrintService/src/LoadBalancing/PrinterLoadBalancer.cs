@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
+using Timer = System.Threading.Timer;
 
 namespace AnhangExporter.PrintService.LoadBalancing
 {

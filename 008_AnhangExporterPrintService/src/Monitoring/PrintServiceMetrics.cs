@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Serilog;
+using Timer = System.Threading.Timer;
 
 namespace AnhangExporter.PrintService.Monitoring;
 
