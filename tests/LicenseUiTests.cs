@@ -48,7 +48,7 @@ public class LicenseUiTests : IClassFixture<LicenseServer>
             Ui.Field<TextBox>(form, "TextBoxFirmenname").Text = "Muster GmbH";
             Ui.Field<TextBox>(form, "TextBoxLizenz").Text = "ABCDE-FGHIJ-KLMNO-PQRST-UVWXY";
             Ui.Click(form, "ButtonLizenzAktivieren_Click");
-            Assert.True(Ui.PumpUntil(() => recorder.Seen.Count == 1));
+            Assert.True(Ui.PumpUntil(() => recorder.Seen.Count == 1), string.Join("\n", recorder.Seen));
             Assert.Equal(403, Assert.IsType<ApiException>(recorder.Seen[0]).Status);
             Assert.Contains("/activate", recorder.Seen[0].Message);
             Assert.True(Ui.Field<Button>(form, "ButtonAktivieren").Enabled);

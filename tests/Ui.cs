@@ -14,13 +14,17 @@ internal static class Ui
     /// <summary>Calls an event handler; message boxes it opens are closed until PumpUntil ends.</summary>
     public static void Click(object owner, string handler)
     {
-        _closer ??= new System.Windows.Forms.Timer { Interval = 200 };
+        _closer?.Dispose();
+        _closer = new System.Windows.Forms.Timer { Interval = 200 }; // on the calling thread, whose loop runs the boxes
         _closer.Tick += (_, _) =>
         {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
                 form.Close();
         };
         _closer.Start();
+        // Mono posts every WinForms continuation to the first thread that used WinForms, which a
+        // later test's thread cannot pump: async handlers continue on the thread pool here.
+        SynchronizationContext.SetSynchronizationContext(null);
         owner.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(owner, [owner, EventArgs.Empty]);
     }
 

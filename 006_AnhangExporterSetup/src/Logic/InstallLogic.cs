@@ -187,8 +187,8 @@ public class InstallLogic
 
     private void CopySetupExe()
     {
-        var currentPath = Process.GetCurrentProcess().MainModule?.FileName;
-        // Skipped when the module path is unavailable; copy errors below are ignored as well.
+        var currentPath = System.Reflection.Assembly.GetEntryAssembly()?.Location;
+        // Skipped when the program path is unavailable; copy errors below are ignored as well.
         if (string.IsNullOrEmpty(currentPath) || !File.Exists(currentPath)) return;
 
         var destPath = Path.Combine(_installDir, "AnhangExporter.Setup.exe");
