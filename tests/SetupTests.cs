@@ -75,6 +75,9 @@ public class SetupTests : IDisposable
             Assert.Null(run!.GetValue(RegistryManager.AutostartValue));
         using (var program = RegistryManager.LocalMachine.OpenSubKey(RegistryManager.ProgramKey))
             Assert.Equal("{}", program!.GetValue("Settings"));
+
+        new UninstallLogic().RunUninstall(); // no install recorded now: the setup's own folder stays
+        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "AnhangExporter.Setup.exe")));
         ServiceManager.UninstallService();
     }
 

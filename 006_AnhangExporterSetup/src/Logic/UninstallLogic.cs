@@ -12,7 +12,7 @@ public class UninstallLogic
     {
         string installDir;
         using (var entry = RegistryManager.LocalMachine.OpenSubKey(RegistryManager.UninstallKey))
-            installDir = entry?.GetValue("InstallLocation") as string ?? AppContext.BaseDirectory;
+            installDir = entry?.GetValue("InstallLocation") as string ?? ""; // without a recorded install folder no folder is deleted
 
         if (ServiceManager.IsServiceInstalled())
             ServiceManager.UninstallService();

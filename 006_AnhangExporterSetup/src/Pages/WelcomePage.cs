@@ -25,6 +25,7 @@ public class WelcomePage : UserControl
     private void InitializeComponent()
     {
         BackColor = Color.White;
+        Size = new Size(604, 390); // the content panel's size, which the anchored controls below keep their distances to
         Dock = DockStyle.Fill;
 
         var lblTitle = new Label
