@@ -32,8 +32,10 @@ public class PrintServiceTests
             var unknownDir = Directory.CreateDirectory(Path.Combine(baseDir, "Kein_Drucker")).FullName;
             Thread.Sleep(1500);
             var printed = Lpstat().Split('\n').Length;
-            File.WriteAllText(Path.Combine(printerDir, "a.pdf"), "%PDF-1.4 a");
-            File.WriteAllText(Path.Combine(unknownDir, "b.pdf"), "%PDF-1.4 b");
+            File.WriteAllText(Path.Combine(workDir, "a.pdf"), "%PDF-1.4 a"); // finished files arrive by move: a file still open when the watcher sees it is skipped
+            File.WriteAllText(Path.Combine(workDir, "b.pdf"), "%PDF-1.4 b");
+            File.Move(Path.Combine(workDir, "a.pdf"), Path.Combine(printerDir, "a.pdf"));
+            File.Move(Path.Combine(workDir, "b.pdf"), Path.Combine(unknownDir, "b.pdf"));
 
             Assert.True(RunningProcess.WaitFor(() => !File.Exists(Path.Combine(printerDir, "a.pdf")), 60), string.Join("\n", sink.Messages));
             Assert.Equal(printed + 1, Lpstat().Split('\n').Length);
