@@ -215,16 +215,16 @@ public class ServiceTests : IClassFixture<LicenseServer>
             return name;
         }
 
-        Make("a.tmp", 4000, 0); Make("b.pdf", 4000, 0);
+        Make("a.tmp", 4000, 0); Make("b.pdf", 4000, 0); Make("c.tmpx", 4000, 0);
         Call<object>(worker, "TypeCleanup");
-        Assert.Equal(["b.pdf"], Directory.GetFiles(export).Select(Path.GetFileName));
+        Assert.Equal(["b.pdf", "c.tmpx"], Directory.GetFiles(export).Select(Path.GetFileName).OrderBy(x => x));
 
         Make("old.pdf", 4000, 120);
         Call<object>(worker, "TimeCleanup");
-        Assert.Equal(["b.pdf"], Directory.GetFiles(export).Select(Path.GetFileName));
+        Assert.Equal(["b.pdf", "c.tmpx"], Directory.GetFiles(export).Select(Path.GetFileName).OrderBy(x => x));
 
         Make("small.pdf", 500, 0);
         Call<object>(worker, "SizeCleanup");
-        Assert.Equal(["b.pdf"], Directory.GetFiles(export).Select(Path.GetFileName));
+        Assert.Equal(["b.pdf", "c.tmpx"], Directory.GetFiles(export).Select(Path.GetFileName).OrderBy(x => x));
     }
 }

@@ -137,8 +137,9 @@ namespace AnhangExporter.Service
                 File.WriteAllText(testFile, "test");
                 File.Delete(testFile);
 
-                // Set proper security
-                var dirInfo = new DirectoryInfo(baseDir);
+                // Set proper security on the logs folder only, so the service accounts get no
+                // rights on the program binaries
+                var dirInfo = new DirectoryInfo(logDir);
                 // Rules added below take effect only through SetAccessControl. They inherit to
                 // subfolders and files. Without the right to change this folder's ACL, an
                 // exception makes the method return false.

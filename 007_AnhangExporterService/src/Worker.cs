@@ -17,6 +17,7 @@ namespace AnhangExporter.Service
         private static int _licenseIntervalDays = 1;
         private AnhangExporterSettings _settings = null!;
         private CancellationToken _stoppingToken;
+        private Task _initialization = Task.CompletedTask;
 
         #region Params
 
@@ -169,7 +170,7 @@ namespace AnhangExporter.Service
 			// Initialization runs in the background. StartAsync returns without waiting, so
 			// settings, watchers and workers appear later, and _settings stays null until
 			// LoadSettings sets it.
-			_ = Task.Run(async () => await InitializeServiceAsync(cancellationToken), cancellationToken);
+			_initialization = Task.Run(async () => await InitializeServiceAsync(cancellationToken), cancellationToken);
             await base.StartAsync(cancellationToken);
         }
 
@@ -246,6 +247,12 @@ namespace AnhangExporter.Service
             if (_settings.Cleanup && Program._manager.HasFeature(4) && Program._manager.IsValid && CleanupThread == null)
             {
                 Log.Information("Starte Cleanup Thread");
+                // A token cancelled by an earlier StopCleanup would end the new thread at once.
+                if (CleanupThreadCancellationTokenSource.IsCancellationRequested)
+                {
+                    CleanupThreadCancellationTokenSource = new CancellationTokenSource();
+                    CleanupThreadCancellationToken = CleanupThreadCancellationTokenSource.Token;
+                }
                 CleanupThread = new System.Threading.Thread(CleanupThreadStart);
                 CleanupThread.IsBackground = true;
                 CleanupThread.Start();
@@ -270,6 +277,8 @@ namespace AnhangExporter.Service
         /// <returns>Task</returns>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
+            // Workers are spawned by the background initialization, so it is awaited first.
+            await _initialization;
             await Task.WhenAll(Workers.Select(x => x.Value));
         }
 
@@ -852,11 +861,10 @@ namespace AnhangExporter.Service
 
                         foreach (var ext in _settings.CleanupTypes)
                         {
-                            // This is a substring test on the extension with the default ordinal
-                            // comparison, so it is case-sensitive. An entry ".doc" also matches
-                            // ".docx", and an empty entry matches every file. The break stops at
-                            // the first matching entry so a file is handled once.
-                            if (extension.Contains(ext) && File.Exists(file))
+                            // The extension must equal the entry (ordinal, case-sensitive), so
+                            // ".doc" does not match ".docx" and an empty entry matches no file. The
+                            // break stops at the first matching entry so a file is handled once.
+                            if (extension.Equals(ext) && File.Exists(file))
                             {
                                 try
                                 {
