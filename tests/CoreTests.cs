@@ -106,6 +106,61 @@ public class CoreTests
     }
 
     [Fact]
+    public void Zip_attachment_is_unpacked_by_type_from_every_subfolder()
+    {
+        var source = DavidMail.TempDir();
+        Directory.CreateDirectory(Path.Combine(source, "sub"));
+        foreach (var name in new[] { "a.pdf", "sub/b.pdf", "sub/c.txt" }) File.WriteAllText(Path.Combine(source, name), name);
+        var zip = Path.Combine(DavidMail.TempDir(), "archiv.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(source, zip);
+        var import = DavidMail.TempDir();
+        DavidMail.Write(import, "6001", ("Archiv.zip", ""));
+        File.Copy(zip, Path.Combine(import, "6001.$01"), true);
+        var service = new ExportService(new LoggerConfiguration().CreateLogger());
+
+        var export = DavidMail.TempDir();
+        var settings = new AnhangExporterSettings { UnpackZip = true, ExportFileTypes = [".pdf"], XmlDir = DavidMail.TempDir() };
+        Assert.True(service.Export(new DavidEmailFile("6001", import).Attachements.Single(), settings, new CheckPfad(import, export)).moveon);
+        Assert.Equal(["a.pdf", "b.pdf"], Directory.GetFiles(export).Select(Path.GetFileName).OrderBy(x => x));
+
+        var target = DavidMail.TempDir();
+        var (worked, moved, _) = service.UnpackZip(zip, target, [".pdf"]);
+        Assert.True(worked);
+        Assert.Equal(new[] { Path.Combine(target, "a.pdf"), Path.Combine(target, "b.pdf") }, moved.OrderBy(x => x));
+    }
+
+    [Fact]
+    public void Configuration_accepts_a_smtp_host_name()
+    {
+        var configuration = new AnhangExporterConfiguration { Email = { SmtpServer = "smtp.muster.example" } };
+        var results = new List<System.ComponentModel.DataAnnotations.ValidationResult>();
+        ValidationExtensions.TryValidateObjectRecursively(configuration, new System.ComponentModel.DataAnnotations.ValidationContext(configuration), results);
+        Assert.DoesNotContain(results, r => r.MemberNames.Contains("SmtpServer"));
+    }
+
+    [Fact]
+    public async Task File_processor_reports_each_outcome_once_with_its_own_file()
+    {
+        var processor = new AnhangExporter.Core.Services.AsyncFileProcessor(NullLogger<AnhangExporter.Core.Services.AsyncFileProcessor>.Instance,
+            new IntelligentErrorHandler(NullLogger<IntelligentErrorHandler>.Instance), new AnhangExporterConfiguration());
+        int started = 0;
+        var completed = new List<AnhangExporter.Core.Services.FileProcessingResult>();
+        processor.ProcessingStarted += (_, _) => Interlocked.Increment(ref started);
+        processor.ProcessingCompleted += (_, e) =>
+        {
+            lock (completed) completed.Add(e.Result);
+            if (e.Result.SourcePath.EndsWith("b.pdf")) throw new InvalidOperationException("Abonnent");
+        };
+        var dir = DavidMail.TempDir();
+        string a = Path.Combine(dir, "a.pdf"), b = Path.Combine(dir, "b.pdf"); // both missing, so both fail validation
+
+        var results = (await processor.ProcessFilesAsync([a, b], new ProcessingPath())).ToList();
+        Assert.Equal(2, started);
+        Assert.All(completed, r => Assert.Equal(AnhangExporter.Core.Services.ProcessingStatus.Failed, r.Status));
+        Assert.Equal([a, b], results.Select(r => r.SourcePath));
+    }
+
+    [Fact]
     public void Xml_history_round_trips_and_rules_the_duplicate_window()
     {
         var dir = DavidMail.TempDir();
@@ -167,5 +222,23 @@ public class CoreTests
         Assert.Equal(1, calls);
         var stats = handler.GetStatistics();
         Assert.Equal((4, 3, 1), (stats.TotalErrors, stats.RecoveredErrors, stats.FatalErrors));
+    }
+
+    private class OnlyWithMessageException(string message) : Exception(message);
+
+    [Fact]
+    public async Task Handler_stops_retrying_access_and_missing_folder_errors_and_names_the_most_common_type()
+    {
+        var handler = new IntelligentErrorHandler(NullLogger<IntelligentErrorHandler>.Instance);
+        var readable = Path.Combine(DavidMail.TempDir(), "lesbar.pdf");
+        File.WriteAllText(readable, "x");
+        Assert.True((await handler.HandleErrorAsync(new UnauthorizedAccessException("nein"), new ErrorContext("op", readable, 1))).CanContinue);
+        Assert.False((await handler.HandleErrorAsync(new UnauthorizedAccessException("nein"), new ErrorContext("op", readable, 3))).CanContinue);
+        var missing = Path.Combine(DavidMail.TempDir(), "neu", "x.pdf");
+        Assert.False((await handler.HandleErrorAsync(new DirectoryNotFoundException("weg"), new ErrorContext("op", missing, 3))).CanContinue);
+
+        for (int i = 0; i < 2; i++)
+            await handler.HandleErrorAsync(new OnlyWithMessageException("eigen"), new ErrorContext("op", null, 2));
+        Assert.Equal(typeof(OnlyWithMessageException), handler.GetStatistics().MostCommonExceptionType);
     }
 }

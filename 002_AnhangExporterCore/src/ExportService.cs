@@ -347,7 +347,7 @@ namespace AnhangExporter.Core
             //kopiernen
             (bool created, string message) copied;
             //wenn zip und autounpack dann wird es ausgepackt
-            if ((attachment.OriginalFileType?.ToUpper().Equals("ZIP", StringComparison.OrdinalIgnoreCase) ?? false) && settings.UnpackZip)
+            if ((attachment.OriginalFileType?.ToUpper().Equals(".ZIP", StringComparison.OrdinalIgnoreCase) ?? false) && settings.UnpackZip)
             {
                 copied = UnpackZipold(attachment.FileInfo?.FullName ?? "", pfad.Export, settings.ExportFileTypes);
                 if (copied.created)

@@ -155,9 +155,9 @@ public static class FileErweiterung
             foreach (var dir in folder)
             {
                 var info = new DirectoryInfo(Path.Combine(from, dir));
-                var Status = MoveRecursiveOld(info.FullName, to, null);
+                var Status = MoveRecursiveOld(info.FullName, to, typeFilter);
 
-
+                Move.AddRange(Status.Item2);
                 tupleList.Add(Status);
             }
 
@@ -348,7 +348,9 @@ public static class FileErweiterung
         string[] dirs;
         if (NetworkFileOperations.IsUncPath(fromDir) && credentials != null)
         {
-            dirs = Directory.GetDirectories(fromDir);
+            dirs = await Security.WindowsImpersonationHelper.ExecuteWithImpersonationAsync(credentials,
+                async () => await Task.Run(() => Directory.GetDirectories(fromDir)),
+                async () => await Task.Run(() => Directory.GetDirectories(fromDir)));
         }
         else
         {

@@ -247,7 +247,7 @@ namespace AnhangExporter.Core
                     // Auf 64-Bit Systemen auch die 32-Bit (WOW6432Node) Registry-Pfade schreiben
                     // damit 32-Bit Anwendungen (z.B. TobitDavidEMailExporter Add-In) die Werte lesen koennen.
                     // UseForDav liegt nie unter AnhangExporter-Pfad, daher hier nicht relevant
-                    if (BaseKey == Registry.LocalMachine && path.StartsWith(@"SOFTWARE\AnhangExporter"))
+                    if (BaseKey?.Name == Registry.LocalMachine.Name && path.StartsWith(@"SOFTWARE\AnhangExporter"))
                     {
                         try
                         {

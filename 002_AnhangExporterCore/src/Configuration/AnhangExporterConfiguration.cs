@@ -334,7 +334,6 @@ public class EmailConfiguration
     /// <summary>
     /// SMTP-Server
     /// </summary>
-    [EmailAddress]
     public string SmtpServer { get; set; } = "";
 
     /// <summary>

@@ -39,7 +39,7 @@ public class ModernConfigurationService : IConfigurationService
         );
         // Placeholder until the background load finishes. Until then readers get built-in defaults
         // with environment "Production".
-        _currentConfiguration = new AnhangExporterConfiguration();
+        var placeholder = _currentConfiguration = new AnhangExporterConfiguration();
         
         // The directory must exist before the watcher is created, because FileSystemWatcher
         // rejects a missing path.
@@ -55,7 +55,9 @@ public class ModernConfigurationService : IConfigurationService
             var loadedConfiguration = await LoadConfigurationAsync();
             lock (_configLock)
             {
-                _currentConfiguration = loadedConfiguration;
+                // An update or reload that finished first is newer and stays.
+                if (ReferenceEquals(_currentConfiguration, placeholder))
+                    _currentConfiguration = loadedConfiguration;
             }
         });
     }

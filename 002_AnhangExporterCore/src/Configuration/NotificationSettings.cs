@@ -35,13 +35,13 @@ public class NotificationSettings
     /// <summary>
     /// Quiet hours start time (24-hour format)
     /// </summary>
-    [Range(0, 1440)]
+    [Range(0, 23)]
     public int QuietHoursStart { get; set; } = 22; // 22:00
 
     /// <summary>
     /// Quiet hours end time (24-hour format)
     /// </summary>
-    [Range(0, 1440)]
+    [Range(0, 23)]
     public int QuietHoursEnd { get; set; } = 6; // 06:00
 
     /// <summary>

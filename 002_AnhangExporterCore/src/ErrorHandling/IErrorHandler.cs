@@ -86,7 +86,7 @@ public class IntelligentErrorHandler : IErrorHandler
                 RecoveredErrors: _recoveredErrors,
                 FatalErrors: _fatalErrors,
                 LastError: _lastError,
-                MostCommonExceptionType: mostCommonException?.GetType(),
+                MostCommonExceptionType: mostCommonException,
                 RecoveryRate: successRate
             );
         }
@@ -206,13 +206,13 @@ public class IntelligentErrorHandler : IErrorHandler
             context.Operation, context.FilePath ?? "-", exception.Message);
             
         // Versuche Datei-Lock zu überprüfen
-        if (!string.IsNullOrEmpty(context.FilePath) && File.Exists(context.FilePath))
+        if (context.AttemptNumber < 3 && !string.IsNullOrEmpty(context.FilePath) && File.Exists(context.FilePath))
         {
             try
             {
                 // A read with FileShare.ReadWrite succeeds only if no other handle blocks reading.
-                // Success turns the denial into a 5-second retry, and any failure falls through to
-                // Stop.
+                // Success turns the denial into a 5-second retry while AttemptNumber is below 3, and
+                // any failure falls through to Stop.
                 using var stream = File.Open(context.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 stream.Close();
                 
@@ -238,12 +238,13 @@ public class IntelligentErrorHandler : IErrorHandler
             context.Operation, exception.Message);
             
         // Versuche fehlendes Verzeichnis zu erstellen
-        if (!string.IsNullOrEmpty(context.FilePath))
+        if (context.AttemptNumber < 3 && !string.IsNullOrEmpty(context.FilePath))
         {
             try
             {
-                // This creates the parent folder of FilePath. CreateDirectory does nothing if the
-                // folder exists, and any failure falls through to Stop.
+                // This creates the parent folder of FilePath while AttemptNumber is below 3.
+                // CreateDirectory does nothing if the folder exists, and any failure falls through
+                // to Stop.
                 var directory = Path.GetDirectoryName(context.FilePath);
                 if (!string.IsNullOrEmpty(directory))
                 {
@@ -490,7 +491,7 @@ public class IntelligentErrorHandler : IErrorHandler
         }
     }
 
-    private Exception? GetMostCommonException()
+    private Type? GetMostCommonException()
     {
         lock(_statsLock)
         {
@@ -506,9 +507,7 @@ public class IntelligentErrorHandler : IErrorHandler
                      mostCommonType = pair.Key;
                  }
              }
-             // The type is reported by creating an instance through its public parameterless
-             // constructor, so every counted type needs one.
-             return mostCommonType != null ? (Exception?)Activator.CreateInstance(mostCommonType) : null;
+             return mostCommonType;
         }
     }
 

@@ -13,9 +13,9 @@ public static class XMLWriter
 
     public static (bool success, string info) Write<T>(T element, string datei)
     {
-        var xs = new XmlSerializer(typeof(T));
         try
         {
+            var xs = new XmlSerializer(typeof(T));
             var (success, xml, info) = Serialize(element);
             if (success)
             {

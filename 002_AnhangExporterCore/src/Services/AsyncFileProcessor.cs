@@ -55,6 +55,7 @@ public class AsyncFileProcessor : IAsyncFileProcessor, IDisposable
         var fileId = GenerateFileId(sourceFilePath);
         
         var startTime = DateTime.UtcNow;
+        FileProcessingResult? finalResult = null;
         
         try
         {
@@ -106,7 +107,7 @@ public class AsyncFileProcessor : IAsyncFileProcessor, IDisposable
                     _configuration.Performance.MaxRetryAttempts
                 );
                 
-                return result;
+                return finalResult = result;
             }
             finally
             {
@@ -120,13 +121,13 @@ public class AsyncFileProcessor : IAsyncFileProcessor, IDisposable
         {
             // Cancellation returns a Failed result with a duration instead of propagating.
             var duration = DateTime.UtcNow - startTime;
-            return FileProcessingResult.Failed(fileId, sourceFilePath, "Operation was cancelled", duration);
+            return finalResult = FileProcessingResult.Failed(fileId, sourceFilePath, "Operation was cancelled", duration);
         }
         catch (Exception ex)
         {
             var duration = DateTime.UtcNow - startTime;
             _logger.LogError(ex, "Failed to process file {FilePath}", sourceFilePath);
-            return FileProcessingResult.Failed(fileId, sourceFilePath, ex.Message, duration);
+            return finalResult = FileProcessingResult.Failed(fileId, sourceFilePath, ex.Message, duration);
         }
         finally
         {
@@ -136,9 +137,8 @@ public class AsyncFileProcessor : IAsyncFileProcessor, IDisposable
             // returns Pending for it, the same as for an id that was never seen.
             _fileStatuses.TryRemove(fileId, out _);
             
-            var endTime = DateTime.UtcNow;
-            var finalResult = FileProcessingResult.Success(fileId, sourceFilePath, "", endTime - startTime);
-            ProcessingCompleted?.Invoke(this, new FileProcessingCompletedEventArgs(finalResult));
+            // Subscribers get the same result as the caller, failures included.
+            ProcessingCompleted?.Invoke(this, new FileProcessingCompletedEventArgs(finalResult!));
         }
     }
     
@@ -148,8 +148,9 @@ public class AsyncFileProcessor : IAsyncFileProcessor, IDisposable
         CancellationToken cancellationToken = default)
     {
         var results = new List<FileProcessingResult>();
+        // Materialized once, so the catch below inspects these tasks instead of starting new ones.
         var tasks = sourceFilePaths.Select(filePath => 
-            ProcessFileAsync(filePath, processingPath, cancellationToken));
+            ProcessFileAsync(filePath, processingPath, cancellationToken)).ToList();
         
         try
         {
@@ -172,7 +173,7 @@ public class AsyncFileProcessor : IAsyncFileProcessor, IDisposable
                 else if (task.IsFaulted)
                 {
                     // Create failed result for faulted tasks
-                    var filePath = sourceFilePaths.First(); // This is a simplification
+                    var filePath = sourceFilePaths.ElementAt(tasks.IndexOf(task));
                     var fileId = GenerateFileId(filePath);
                     results.Add(FileProcessingResult.Failed(fileId, filePath, "Task faulted", TimeSpan.Zero));
                 }
