@@ -45,9 +45,62 @@ public class PrintServiceTests
         }
         finally
         {
-            ((CancellationTokenSource)typeof(ImprovedTrayApplicationContext).GetField("cancellationTokenSource", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(context)!).Cancel();
-            context.Dispose();
+            Stop(context);
             Environment.CurrentDirectory = oldDir;
+        }
+    }
+
+    private static T Field<T>(ImprovedTrayApplicationContext context, string name) =>
+        (T)typeof(ImprovedTrayApplicationContext).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(context)!;
+
+    private static void Stop(ImprovedTrayApplicationContext context)
+    {
+        Field<CancellationTokenSource>(context, "cancellationTokenSource").Cancel();
+        context.Dispose();
+    }
+
+    [Fact]
+    public void Autostart_turned_off_in_the_menu_stays_off_and_a_long_health_issue_still_shows()
+    {
+        var oldDir = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = DavidMail.TempDir();
+        try
+        {
+            var context = new ImprovedTrayApplicationContext();
+            Field<System.Windows.Forms.ToolStripMenuItem>(context, "autostartMenuItem").Checked = false; // the user unticks Autostart
+            typeof(ImprovedTrayApplicationContext).GetMethod("UpdateHealthStatus", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(context, [new HealthCheckResult { Status = HealthStatus.Degraded, Issues = ["12 PDF(s) waiting longer than 10 minutes in every printer folder"] }]);
+            Assert.Equal("Status: Degraded (1 issues)", Field<System.Windows.Forms.ToolStripMenuItem>(context, "healthStatusMenuItem").Text);
+            Stop(context);
+
+            context = new ImprovedTrayApplicationContext();
+            Assert.False(Field<System.Windows.Forms.ToolStripMenuItem>(context, "autostartMenuItem").Checked);
+            Stop(context);
+            Assert.Null(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")?.GetValue("AnhangExporterPrintService"));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = oldDir;
+        }
+    }
+
+    [Fact]
+    public async Task Spooler_restart_starts_the_spooler_even_when_the_stop_command_is_slow()
+    {
+        var bin = DavidMail.TempDir();
+        var started = Path.Combine(bin, "gestartet");
+        File.WriteAllText(Path.Combine(bin, "net"), $"#!/bin/sh\ncase \"$1\" in stop) sleep 12 ;; start) touch '{started}' ;; esac\n");
+        Process.Start("chmod", $"+x {Path.Combine(bin, "net")}")!.WaitForExit();
+        var oldPath = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + oldPath);
+        try
+        {
+            Assert.True(await new PrintServiceHealthMonitor(bin).TryRestartPrintSpoolerAsync());
+            Assert.True(File.Exists(started));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", oldPath);
         }
     }
 
@@ -60,13 +113,24 @@ public class PrintServiceTests
         Directory.CreateDirectory(Path.Combine(baseDir, "Kein_Drucker"));
         File.WriteAllText(Path.Combine(baseDir, "Kein_Drucker", "y.pdf"), "%PDF");
         File.WriteAllText(Path.Combine(baseDir, "Kein_Drucker", "z.txt"), "");
-        var detected = new List<PrintFileEventArgs>();
+        var detected = new System.Collections.Concurrent.ConcurrentQueue<PrintFileEventArgs>();
         using var watcher = new ImprovedMultiDirectoryWatcher(baseDir, null);
-        watcher.FileDetected += (_, e) => detected.Add(e);
+        watcher.FileDetected += (_, e) => detected.Enqueue(e);
 
         watcher.Start();
         Assert.Equal(new[] { (Queue, "x.pdf"), ("Kein Drucker", "y.pdf") },
             detected.Select(d => (d.PrinterName, Path.GetFileName(d.FilePath))).OrderBy(d => d.Item1));
+
+        // A new folder renamed to its printer's name prints on that printer.
+        Directory.CreateDirectory(Path.Combine(baseDir, "Neuer_Ordner"));
+        Thread.Sleep(1000);
+        Directory.Move(Path.Combine(baseDir, "Neuer_Ordner"), Path.Combine(baseDir, "Drucker_Zwei"));
+        Thread.Sleep(1000);
+        var pdf = Path.Combine(DavidMail.TempDir(), "r.pdf");
+        File.WriteAllText(pdf, "%PDF");
+        File.Move(pdf, Path.Combine(baseDir, "Drucker_Zwei", "r.pdf"));
+        Assert.True(RunningProcess.WaitFor(() => detected.ToArray().Any(d => d.PrinterName == "Drucker Zwei" && d.FilePath == Path.Combine(baseDir, "Drucker_Zwei", "r.pdf")), 10),
+            string.Join(", ", detected.ToArray().Select(d => d.PrinterName + " " + d.FilePath)));
     }
 
     [Fact]

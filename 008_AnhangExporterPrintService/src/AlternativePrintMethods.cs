@@ -16,8 +16,8 @@ namespace AnhangExporter.PrintService
         /// </summary>
         public async Task<PrintResult> PrintUsingWindowsApiAsync(string pdfPath, string printerName)
         {
-            // Uses the shell's "print" verb, so the program registered for .pdf does the printing;
-            // the quoted printer name is only an argument to that program.
+            // Uses the shell's "printto" verb, so the program registered for .pdf prints on the
+            // printer named by the quoted argument.
             var result = new PrintResult();
             
             try
@@ -26,7 +26,7 @@ namespace AnhangExporter.PrintService
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = pdfPath,
-                    Verb = "print",
+                    Verb = "printto",
                     Arguments = $"\"{printerName}\"",
                     UseShellExecute = true,
                     CreateNoWindow = true,
@@ -38,9 +38,15 @@ namespace AnhangExporter.PrintService
                 using var process = Process.Start(startInfo);
                 if (process != null)
                 {
-                    // Waits at most 30 s before the exit code is read.
-                    await Task.Run(() => process.WaitForExit(30000));
-                    result.Success = process.ExitCode == 0;
+                    // Waits at most 30 s. A viewer still open then has taken the job; it is
+                    // closed and the hand-off counts as done.
+                    if (await Task.Run(() => process.WaitForExit(30000)))
+                        result.Success = process.ExitCode == 0;
+                    else
+                    {
+                        process.Kill();
+                        result.Success = true;
+                    }
                 }
             }
             catch (Exception ex)
@@ -102,8 +108,14 @@ namespace AnhangExporter.PrintService
                 using var process = Process.Start(startInfo);
                 if (process != null)
                 {
-                    await Task.Run(() => process.WaitForExit(30000));
-                    result.Success = process.ExitCode == 0;
+                    // As above: a reader still open after 30 s has taken the job and is closed.
+                    if (await Task.Run(() => process.WaitForExit(30000)))
+                        result.Success = process.ExitCode == 0;
+                    else
+                    {
+                        process.Kill();
+                        result.Success = true;
+                    }
                 }
             }
             catch (Exception ex)

@@ -62,8 +62,9 @@ public class EnhancedTrayApplicationContext : ApplicationContext
         autostartMenuItem = new ToolStripMenuItem("Autostart") { CheckOnClick = true };
         var isAutostarted = IsInAutostart();
         
-        // Enable autostart whenever it is not set
-        if (!isAutostarted)
+        // Enable autostart on the first run only (no AutostartConfigured flag yet), so autostart
+        // the user turned off stays off
+        if (!isAutostarted && !IsAutostartConfigured())
         {
             SetAutostart(true);
             isAutostarted = true;
@@ -459,6 +460,19 @@ public class EnhancedTrayApplicationContext : ApplicationContext
     /// <summary>
     /// Saves a registry marker to indicate that autostart was configured once.
     /// </summary>
+    private bool IsAutostartConfigured()
+    {
+        try
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\AnhangExporter\PrintService", false);
+            return key?.GetValue("AutostartConfigured") != null;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     private void SaveAutostartConfigured()
     {
         try

@@ -61,16 +61,20 @@ namespace AnhangExporter.PrintService
         /// </summary>
         public async Task<bool> PrintAndDelete(string pdfPath, string printerName)
         {
-            // Verhindere mehrfache Operationen für denselben Datei
-            if (activeOperations.ContainsKey(pdfPath))
+            // Verhindere mehrfache Operationen für denselben Datei; Prüfen und Eintragen in einem Schritt
+            Task<bool> operation;
+            lock (activeOperations)
             {
-                Log.Debug("File already being processed: {File}", Path.GetFileName(pdfPath));
-                return false;
-            }
+                if (activeOperations.ContainsKey(pdfPath))
+                {
+                    Log.Debug("File already being processed: {File}", Path.GetFileName(pdfPath));
+                    return false;
+                }
 
-            Log.Debug("Adding operation to active queue: {File}", Path.GetFileName(pdfPath));
-            var operation = ProcessFileWithReliability(pdfPath, printerName);
-            activeOperations[pdfPath] = operation;
+                Log.Debug("Adding operation to active queue: {File}", Path.GetFileName(pdfPath));
+                operation = ProcessFileWithReliability(pdfPath, printerName);
+                activeOperations[pdfPath] = operation;
+            }
 
             try
             {

@@ -141,12 +141,14 @@ namespace AnhangExporter.PrintService
                 try
                 {
                     var content = File.ReadAllText(configPath);
-                    // This is a plain text match that needs exactly one space after the colon. The
-                    // file can only turn the improved mode on, since the fallback below is also
-                    // true.
+                    // This is a plain text match that needs exactly one space after the colon.
                     if (content.Contains("\"useImprovedVersion\": true", StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
+                    }
+                    if (content.Contains("\"useImprovedVersion\": false", StringComparison.OrdinalIgnoreCase))
+                    {
+                        return false;
                     }
                 }
                 catch

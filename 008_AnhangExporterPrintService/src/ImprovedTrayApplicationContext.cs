@@ -105,9 +105,9 @@ public class ImprovedTrayApplicationContext : ApplicationContext
 
         // Check if autostart is already set up
         bool isInAutostart = IsInAutostart();
-        // Only the Run value is checked and the AutostartConfigured flag is not read here. So a
-        // missing Run value is re-created on every start.
-        if (!isInAutostart)
+        // Only on the first run (no AutostartConfigured flag yet) is a missing Run value created, so
+        // autostart the user turned off stays off.
+        if (!isInAutostart && !IsAutostartConfigured())
         {
             // Automatically set up autostart on first run
             SetAutostart(true);
@@ -408,6 +408,14 @@ public class ImprovedTrayApplicationContext : ApplicationContext
         try
         { using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false))
             return key?.GetValue("AnhangExporterPrintService") != null;
+        } catch { return false; }
+    }
+
+    private bool IsAutostartConfigured()
+    {
+        try
+        { using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\AnhangExporter\PrintService", false))
+            return key?.GetValue("AutostartConfigured") != null;
         } catch { return false; }
     }
 

@@ -50,6 +50,7 @@ public class MultiDirectoryWatcher : IDisposable
                 NotifyFilter = NotifyFilters.DirectoryName
             };
             baseWatcher.Created += OnSubdirectoryCreated;
+            baseWatcher.Renamed += OnSubdirectoryRenamed;
             baseWatcher.EnableRaisingEvents = true;
 
             Log.Information("Überwachung des Basis-Verzeichnisses gestartet: {Path}", basePath);
@@ -98,6 +99,21 @@ public class MultiDirectoryWatcher : IDisposable
             Log.Information("Neues Druckerverzeichnis erkannt: {Directory}", e.Name);
             StartWatchingDirectory(e.FullPath);
         }
+    }
+
+    /// <summary>
+    /// A renamed folder stands for another printer: its watcher is dropped and the folder is
+    /// watched again under the new name.
+    /// </summary>
+    private void OnSubdirectoryRenamed(object sender, RenamedEventArgs e)
+    {
+        if (watchers.TryGetValue(e.OldFullPath, out var oldWatcher))
+        {
+            oldWatcher.Dispose();
+            watchers.Remove(e.OldFullPath);
+            directoryToPrinter.Remove(e.OldFullPath);
+        }
+        OnSubdirectoryCreated(sender, e);
     }
 
     private void StartWatchingDirectory(string directory)

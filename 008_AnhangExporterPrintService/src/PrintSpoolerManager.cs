@@ -18,7 +18,20 @@ namespace AnhangExporter.PrintService
         /// Windows.
         /// </summary>
         [DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern bool OpenPrinter(string pPrinterName, out IntPtr phPrinter, IntPtr pDefault);
+        private static extern bool OpenPrinter(string pPrinterName, out IntPtr phPrinter, ref PRINTER_DEFAULTS pDefault);
+
+        /// <summary>
+        /// Purge and resume need a handle opened for administration, not the default use right.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct PRINTER_DEFAULTS
+        {
+            public IntPtr pDatatype;
+            public IntPtr pDevMode;
+            public uint DesiredAccess;
+        }
+
+        private const uint PRINTER_ACCESS_ADMINISTER = 0x4;
 
         [DllImport("winspool.drv", SetLastError = true)]
         private static extern bool ClosePrinter(IntPtr hPrinter);
@@ -41,15 +54,16 @@ namespace AnhangExporter.PrintService
         /// </summary>
         public async Task<bool> ClearStuckJobsAsync(string printerName)
         {
-            // The blocking native calls run on a thread-pool thread. True means only that the
-            // printer could be opened; the SetPrinter return values are not inspected.
+            // The blocking native calls run on a thread-pool thread. True means the printer was
+            // opened for administration and both SetPrinter calls succeeded.
             return await Task.Run(() =>
             {
                 IntPtr printerHandle = IntPtr.Zero;
                 try
                 {
                     Log.Debug("Opening printer handle for clearing stuck jobs: {Printer}", printerName);
-                    if (!OpenPrinter(printerName, out printerHandle, IntPtr.Zero))
+                    var defaults = new PRINTER_DEFAULTS { DesiredAccess = PRINTER_ACCESS_ADMINISTER };
+                    if (!OpenPrinter(printerName, out printerHandle, ref defaults))
                     {
                         Log.Warning("Failed to open printer handle: {Printer}", printerName);
                         return false;
@@ -60,12 +74,20 @@ namespace AnhangExporter.PrintService
                     // service.
                     Log.Debug("Purging all jobs for printer: {Printer}", printerName);
                     // Try to purge the printer queue
-                    SetPrinter(printerHandle, 0, IntPtr.Zero, PRINTER_CONTROL_PURGE);
+                    if (!SetPrinter(printerHandle, 0, IntPtr.Zero, PRINTER_CONTROL_PURGE))
+                    {
+                        Log.Warning("Failed to purge printer {Printer}: error {Error}", printerName, Marshal.GetLastWin32Error());
+                        return false;
+                    }
                     
                     // Resume clears a paused state so the next job sent is not held in the queue.
                     Log.Debug("Resuming printer: {Printer}", printerName);
                     // Resume printer if paused
-                    SetPrinter(printerHandle, 0, IntPtr.Zero, PRINTER_CONTROL_RESUME);
+                    if (!SetPrinter(printerHandle, 0, IntPtr.Zero, PRINTER_CONTROL_RESUME))
+                    {
+                        Log.Warning("Failed to resume printer {Printer}: error {Error}", printerName, Marshal.GetLastWin32Error());
+                        return false;
+                    }
                     
                     Log.Information("Successfully cleared stuck jobs for printer: {Printer}", printerName);
                     return true;
@@ -109,9 +131,9 @@ namespace AnhangExporter.PrintService
                     CreateNoWindow = true
                 });
                 
-                if (stopProcess != null)
+                // A stop command still running after 10 s has no exit code yet; the start follows anyway.
+                if (stopProcess != null && await Task.Run(() => stopProcess.WaitForExit(10000)))
                 {
-                    await Task.Run(() => stopProcess.WaitForExit(10000));
                     Log.Debug("Spooler stop command completed with exit code: {ExitCode}", stopProcess.ExitCode);
                 }
 

@@ -185,7 +185,7 @@ namespace AnhangExporter.PrintService
             try
             {
                 // Use PDFtoPrinter with enhanced error handling
-                var printProcess = new Process
+                using var printProcess = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {

@@ -107,30 +107,38 @@ public class UnifiedPrintService : IDisposable
         // null when an exception was thrown.
         try
         {
-            // Check if file is already being processed (race condition protection)
-            if (IsFileBeingProcessed(filePath))
+            // Check and mark happen in one step under a lock, so two concurrent submissions of
+            // the same path or content cannot both pass (race condition protection)
+            lock (fileProcessingTracker)
             {
-                Log.Warning("File already being processed: {File}", Path.GetFileName(filePath));
-                return string.Empty; // Already processing
+                if (IsFileBeingProcessed(filePath))
+                {
+                    Log.Warning("File already being processed: {File}", Path.GetFileName(filePath));
+                    return string.Empty; // Already processing
+                }
+
+                // Mark file as being processed
+                MarkFileAsProcessing(filePath);
             }
 
             // Check for duplicate content using hash
             var fileHash = await ComputeFileHashAsync(filePath);
             // An empty hash means the content could not be read; the content check and hash mark
             // are then skipped and only the path tracker guards the file.
-            if (!string.IsNullOrEmpty(fileHash) && IsFileHashProcessed(fileHash))
+            lock (fileHashTracker)
             {
-                Log.Warning("Duplicate file detected (same content already processed): {File}", Path.GetFileName(filePath));
-                return string.Empty; // Duplicate content
-            }
+                if (!string.IsNullOrEmpty(fileHash) && IsFileHashProcessed(fileHash))
+                {
+                    Log.Warning("Duplicate file detected (same content already processed): {File}", Path.GetFileName(filePath));
+                    return string.Empty; // Duplicate content
+                }
 
-            // Mark file as being processed
-            MarkFileAsProcessing(filePath);
-            // Path and hash are marked before validation, so a file that fails validation or finds
-            // no printer is still held off for the tracker windows.
-            if (!string.IsNullOrEmpty(fileHash))
-            {
-                MarkFileHashAsProcessed(fileHash);
+                // Path and hash are marked before validation, so a file that fails validation or
+                // finds no printer is still held off for the tracker windows.
+                if (!string.IsNullOrEmpty(fileHash))
+                {
+                    MarkFileHashAsProcessed(fileHash);
+                }
             }
 
             // Validate file

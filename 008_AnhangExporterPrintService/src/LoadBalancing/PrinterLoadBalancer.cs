@@ -115,7 +115,7 @@ namespace AnhangExporter.PrintService.LoadBalancing
             {
                 // If the key exists, the existing entry is kept and the new instance is discarded.
                 printerWorkloads.GetOrAdd(printer, new PrinterWorkload { PrinterName = printer });
-                printerMetrics.GetOrAdd(printer, new PrinterPerformanceMetrics { PrinterName = printer });
+                printerMetrics.GetOrAdd(printer, PrinterPerformanceMetrics.ForPrinter);
             }
         }
 
@@ -471,10 +471,7 @@ namespace AnhangExporter.PrintService.LoadBalancing
         /// </summary>
         private PrinterPerformanceMetrics GetPrinterMetrics(string printerName)
         {
-            return printerMetrics.GetOrAdd(printerName, new PrinterPerformanceMetrics 
-            { 
-                PrinterName = printerName 
-            });
+            return printerMetrics.GetOrAdd(printerName, PrinterPerformanceMetrics.ForPrinter);
         }
 
         /// <summary>
@@ -561,6 +558,26 @@ namespace AnhangExporter.PrintService.LoadBalancing
             public bool SupportsColor { get; set; }
             public bool SupportsDuplex { get; set; }
             public string PrinterName { get; set; } = string.Empty;
+
+            /// <summary>
+            /// Colour and duplex come from the installed printer; a printer that cannot be queried
+            /// supports neither.
+            /// </summary>
+            public static PrinterPerformanceMetrics ForPrinter(string printerName)
+            {
+                var metrics = new PrinterPerformanceMetrics { PrinterName = printerName };
+                try
+                {
+                    var settings = new System.Drawing.Printing.PrinterSettings { PrinterName = printerName };
+                    metrics.SupportsColor = settings.SupportsColor;
+                    metrics.SupportsDuplex = settings.CanDuplex;
+                }
+                catch (Exception ex)
+                {
+                    Log.Debug(ex, "Failed to get capabilities for printer: {Printer}", printerName);
+                }
+                return metrics;
+            }
 
             private readonly List<double> recentResponseTimes = new List<double>();
             private readonly List<double> recentPagesPerMinute = new List<double>();

@@ -318,12 +318,9 @@ public class PrintServiceMetrics : IDisposable
         // On first use the key is created with the given value, so decrementing an absent key
         // yields -1. jobs.active is not preset and first appears when a job starts.
         metrics.AddOrUpdate(key, new MetricValue { Value = value },
-            (k, existing) =>
-            {
-                existing.Value += value;
-                existing.LastUpdated = DateTime.UtcNow;
-                return existing;
-            });
+            // A new value each time, so a concurrent update makes AddOrUpdate retry instead of
+            // losing an increment.
+            (k, existing) => new MetricValue { Value = existing.Value + value });
     }
 
     private void DecrementMetric(string key, double value = 1)

@@ -692,6 +692,8 @@ public class PrinterFailoverService : IDisposable
         {
             Log.Information("Disposing PrinterFailoverService ({Count} printers tracked)", printerHealthStatus.Count);
             healthCheckTimer?.Dispose();
+            // A health pass still running releases the semaphore when it ends; wait for that first.
+            healthCheckSemaphore?.Wait();
             healthCheckSemaphore?.Dispose();
             disposed = true;
             Log.Debug("PrinterFailoverService disposed");
