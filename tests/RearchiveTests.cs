@@ -86,6 +86,33 @@ public class RearchiveTests
         Run("ExportierenTobit");
         Assert.Equal(errors + 1, (int)Static("errorAmount")!);
         Assert.Equal(4, WrittenFile.ReadFromFile(xml).Count);
+
+        // Printing hands on the exported copy, not the archive's own file.
+        settings.Pfade[0].Export = export;
+        settings.Pfade[0].Print = true; settings.Pfade[0].Printer = "PDF";
+        var sink = new CoreTests.ListSink();
+        Program.GetProperty("Log")!.SetValue(null, new LoggerConfiguration().WriteTo.Sink(sink).CreateLogger());
+        Run("ExportierenTobit");
+        Assert.Contains($"Die Datei \"{Path.Combine(export, "5004.pdf")}\" konnte nicht gedruckt werden!", sink.Messages);
+    }
+
+    [Fact]
+    public void File_mode_stops_at_an_unreadable_history_and_reads_an_index_with_a_short_tail()
+    {
+        var (import, export, xml, settings) = Folder();
+        Program.GetProperty("AnhangExporterSettings")!.SetValue(null, settings);
+        Program.GetProperty("Log")!.SetValue(null, new LoggerConfiguration().CreateLogger());
+        var history = File.ReadAllText(xml);
+        File.WriteAllText(xml, "<kaputt");
+        var errors = (int)Static("errorAmount")!;
+        Run("ExportierenFile");
+        Assert.Empty(Directory.GetFiles(export));
+        Assert.Equal(errors + 1, (int)Static("errorAmount")!);
+
+        File.WriteAllText(xml, history);
+        using (var index = File.Open(Path.Combine(import, "5001.$00"), FileMode.Append)) index.Write(new byte[10], 0, 10);
+        Run("ExportierenFile");
+        Assert.Equal(["5001.pdf", "5002.pdf", "x.pdf"], Files(export));
     }
 
     [Fact]

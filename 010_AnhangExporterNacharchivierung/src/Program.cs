@@ -263,7 +263,7 @@ namespace AnhangExporter_Nacharchivierung
 
                                 if (pfad.Print && Path.GetExtension(suitableFile).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    FileErweiterung.DateiDrucken(pfad, attachment._Path, Log);
+                                    FileErweiterung.DateiDrucken(pfad, suitableFile, Log);
                                 }
                             }
                             catch (Exception ex)
@@ -330,6 +330,13 @@ namespace AnhangExporter_Nacharchivierung
                 }
                 //XML Einträge der bereits verschobenen Datein holen
                 (bool success, List<WrittenFile> exportedFiles, string error) = WrittenFile.GetExported(xmlFile);
+                if (!success)
+                {
+                    errorAmount++;
+                    errorBody += $"XML Datei konnte nicht gelesen werden<br/>";
+                    Error($"Bereits geschriebene Dateien konnte nicht aus der XML Datei unter \"{xmlFile}\" gelesen werden. Fehler: {error}");
+                    continue;
+                }
 
                 //Archiv laden
                 string import = pfad.Import;
@@ -363,7 +370,9 @@ namespace AnhangExporter_Nacharchivierung
                         {
                             List<byte> byteList = new List<byte>();//contains with length expected bytes
                             int headerArrayPosition = arrayPosition + length;
-                            while (fileContent[headerArrayPosition] != 0)
+                            if (headerArrayPosition >= fileContent.Length)
+                                break;
+                            while (headerArrayPosition < fileContent.Length && fileContent[headerArrayPosition] != 0)
                             {
                                 byteList.Add(fileContent[headerArrayPosition]);
                                 headerArrayPosition++;
