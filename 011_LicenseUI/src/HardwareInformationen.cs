@@ -29,10 +29,13 @@ public partial class HardwareInformationen : Form {
         }
 
         tooltip.SetToolTip(lblHardwareIdValue, "HardwareId kopieren");
+        // Disposed with the form.
+        components = new Container();
+        components.Add(tooltip);
     }
 
     private void CopyLabelToClipboard(Label lbl) {
-        TextBox tmp = new TextBox();
+        using TextBox tmp = new TextBox();
         tmp.Text = lbl.Text;
         tmp.SelectAll();
         tmp.Copy();
