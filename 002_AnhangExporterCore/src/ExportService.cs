@@ -232,29 +232,29 @@ namespace AnhangExporter.Core
                     }
 
                     List<string> writtento = [];
-                    string message2 = string.Empty;
+                    string errorMessage = string.Empty;
                     //wenn zip und autounpack dann wird es ausgepackt
                     if ((attachementFile.OriginalFileType?.ToUpper().Equals(".zip", StringComparison.OrdinalIgnoreCase) ?? false) && useSettings.UnpackZip)
                     {
-                        (bool worked2, List<string> files, string message23) = UnpackZip(attachementFile.FileInfo?.FullName ?? "", checkPfad.Export, useSettings.ExportFileTypes);
+                        (bool unpacked, List<string> files, string unpackMessage) = UnpackZip(attachementFile.FileInfo?.FullName ?? "", checkPfad.Export, useSettings.ExportFileTypes);
                         // The ZIP itself is not copied. Only the paths returned from unpacking are
                         // logged, and print settings are not passed on here.
-                        if (worked2)
+                        if (unpacked)
                         {
-                            Log.Information(message23);
+                            Log.Information(unpackMessage);
                             writtento.AddRange(files);
                         }
                         else
                         {
-                            message2 = message23;
-                            Log.Warning(message23);
+                            errorMessage = unpackMessage;
+                            Log.Warning(unpackMessage);
                         }
                     }
                     //sonst wird die Datei normal kopiert
                     else
                     {
-                        (bool worked2, string newdpath, string message23) = DefaultCopy(attachementFile.FileInfo?.FullName ?? "", to);
-                        if (worked2)
+                        (bool copied, string newdpath, string copyMessage) = DefaultCopy(attachementFile.FileInfo?.FullName ?? "", to);
+                        if (copied)
                         {
                             writtento.Add(newdpath);
                             // Printing needs a successful copy, printing enabled, a printer name
@@ -267,37 +267,37 @@ namespace AnhangExporter.Core
                                     try
                                     {
                                         // A print error does not undo the copy, but it sets
-                                        // message2. The copy is then not logged and is reported as
+                                        // errorMessage. The copy is then not logged and is reported as
                                         // failed, so a later run exports it again.
                                         FileErweiterung.DateiDrucken(checkPfad, attachementFile.FileInfo?.FullName ?? "", Log);
                                     }
                                     catch (Exception e)
                                     {
                                         Log.Error("Es ist ein Fehler beim drucken auftreten. Fehler: {ex}", e);
-                                        message2 = "Es ist ein Fehler beim drucken auftreten. Fehler: " + e.Message;
+                                        errorMessage = "Es ist ein Fehler beim drucken auftreten. Fehler: " + e.Message;
                                     }
                                 }
                             }
                         }
                         else
                         {
-                            message2 = message23;
+                            errorMessage = copyMessage;
                         }
                     }
                     //es wurden Dateien exportiert.
-                    if (writtento.Count > 0 && string.IsNullOrWhiteSpace(message2))
+                    if (writtento.Count > 0 && string.IsNullOrWhiteSpace(errorMessage))
                     {
                         // There is one log entry per written path. For an unpacked ZIP all entries
                         // carry the ZIP's stored file name, which is what HasBeenExported matches
                         // on.
                         foreach (string writtentopath in writtento)
                         {
-                            var (result, message3) = XMLWriter.ListAppend(WrittenFile.FromDavidAttachement(attachementFile, writtentopath), writtenfiles);
+                            var (result, appendMessage) = XMLWriter.ListAppend(WrittenFile.FromDavidAttachement(attachementFile, writtentopath), writtenfiles);
                             if (!result)
                             {
                                 // A failed log write is only a warning. Without the entry the same
                                 // file is exported again on a later run.
-                                Log.Write(Serilog.Events.LogEventLevel.Warning, $"Die Datei \"{attachementFile.FileInfo?.FullName}\" wurde nach \"{to}\" exportiert, es gab aber einen Fehler beim schreiben der XML Datei! Fehler: {message3}");
+                                Log.Write(Serilog.Events.LogEventLevel.Warning, $"Die Datei \"{attachementFile.FileInfo?.FullName}\" wurde nach \"{to}\" exportiert, es gab aber einen Fehler beim schreiben der XML Datei! Fehler: {appendMessage}");
                             }
                             messages.Add((true, true, $"Die Datei \"{attachementFile.FileInfo?.FullName}\"  wurde erfolgreich nach \"{to}\" exportiert"));
                         }
@@ -307,7 +307,7 @@ namespace AnhangExporter.Core
                         // Reached when nothing was written or an error was recorded. A ZIP that
                         // unpacks without error but yields no files also ends here, with an empty
                         // message.
-                        messages.Add((false, false, message2));
+                        messages.Add((false, false, errorMessage));
                     }
                 }
                 return messages;
@@ -403,7 +403,7 @@ namespace AnhangExporter.Core
                     return (false, [], "Zielverzeichnis ist leer oder null");
                 }
 
-                (bool worked, string tempdir, string message23) = FileErweiterung.CreateTempDirOld();
+                (bool worked, string tempdir, _) = FileErweiterung.CreateTempDirOld();
                 if (!worked) return (false, [], "Konnte temporäres Verzeichnis nicht erstellen");
 
                 // Without the overwrite flag, extraction fails if a file already exists, which a
@@ -448,7 +448,7 @@ namespace AnhangExporter.Core
             // checked, so success only means no exception was thrown.
             try
             {
-                (bool worked, string tempdir, string message23) = FileErweiterung.CreateTempDirOld();
+                (bool worked, string tempdir, _) = FileErweiterung.CreateTempDirOld();
                 if (!worked) return (false, "Konnte temporäres Verzeichnis nicht erstellen");
                 ZipFile.ExtractToDirectory(file, tempdir);
                 //erstmal alles verschieben

@@ -125,7 +125,7 @@ public static class FileErweiterung
             if (!Directory.Exists(from))
                 return (false, new List<string>(),  "Quellverzeichnis existiert nicht");
 
-            var Move = new List<string>();
+            var moved = new List<string>();
 
             //Move files into this directory
             var files = Directory.GetFiles(from);
@@ -136,12 +136,12 @@ public static class FileErweiterung
                 {
                     // All files, including those from subfolders, are moved into the single target
                     // folder, and clashing names get a numeric suffix.
-                    var (Item1, Item2, Item3) = FindSuitableFileNameOld(Path.Combine(to, info.Name));
-                    if (Item1)
+                    var (found, suitableName, _) = FindSuitableFileNameOld(Path.Combine(to, info.Name));
+                    if (found)
                     {
-                        var newFile = Path.Combine(to, Path.GetFileName(Item2) ?? string.Empty);
+                        var newFile = Path.Combine(to, Path.GetFileName(suitableName) ?? string.Empty);
                         File.Move(info.FullName, newFile);
-                        Move.Add(newFile);
+                        moved.Add(newFile);
                         continue;
                     }
                     return (false, new List<string>(),  "Es konnte kein passender Dateiname zum verschieben gefunden werden");
@@ -150,23 +150,23 @@ public static class FileErweiterung
 
 
             //Move files from folder
-            var tupleList = new List<(bool, List<string>, string)>();
+            var subfolderResults = new List<(bool, List<string>, string)>();
             var folder = Directory.GetDirectories(from);
             foreach (var dir in folder)
             {
                 var info = new DirectoryInfo(Path.Combine(from, dir));
-                var Status = MoveRecursiveOld(info.FullName, to, typeFilter);
+                var status = MoveRecursiveOld(info.FullName, to, typeFilter);
 
-                Move.AddRange(Status.Item2);
-                tupleList.Add(Status);
+                moved.AddRange(status.Item2);
+                subfolderResults.Add(status);
             }
 
             // A failing subfolder makes the whole call report failure, but files already moved
             // stay in the target folder.
-            if (tupleList.Any(x => x.Item1 == false))
+            if (subfolderResults.Any(x => x.Item1 == false))
                 return (false, new List<string>(), "Fehler beim rekursiven kopieren der Dateien");
 
-            return (true, Move, "Dateien erfolgreich verschoben");
+            return (true, moved, "Dateien erfolgreich verschoben");
         }
         catch (Exception ex)
         {

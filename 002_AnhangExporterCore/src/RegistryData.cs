@@ -84,7 +84,7 @@ namespace AnhangExporter.Core
             };
             if (serialize.Item1)
             {
-                return Write((object)serialize.Item2, path, key);
+                return Write(serialize.Item2, path, key);
             }
             else
             {
@@ -193,8 +193,8 @@ namespace AnhangExporter.Core
                 try
                 {
                     if (parent == null) return (false, null, "Parent registry key could not be opened");
-                    var key2 = parent.CreateSubKey(key, true);
-                    return (true, key2, "Erfolgreich Key erstellt");
+                    var childKey = parent.CreateSubKey(key, true);
+                    return (true, childKey, "Erfolgreich Key erstellt");
                 }
                 finally
                 {
@@ -216,8 +216,8 @@ namespace AnhangExporter.Core
                 if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(key)) return (false, null, "Pfad oder Key ist leer oder null");
                 // If the key was removed after the existence checks, this yields null with success
                 // true. Read<T> then reports the null.
-                var tmp = BaseKey?.OpenSubKey(path);
-                return (true, tmp?.GetValue(key), "Registry Key erfolgreich gelesen");
+                var subKey = BaseKey?.OpenSubKey(path);
+                return (true, subKey?.GetValue(key), "Registry Key erfolgreich gelesen");
             }
             catch (Exception ex)
             {
@@ -251,29 +251,29 @@ namespace AnhangExporter.Core
                     {
                         try
                         {
-                            string r2Path;
+                            string mirrorPath;
                             if (!path.Contains("WOW6432Node"))
                             {
                                 // Fuer 64-Bit-Pfad: auch 32-Bit-Pfad schreiben
-                                r2Path = path.Replace(@"SOFTWARE\", @"SOFTWARE\WOW6432Node\");
+                                mirrorPath = path.Replace(@"SOFTWARE\", @"SOFTWARE\WOW6432Node\");
                                 // A missing mirror path is created first, so the other registry
                                 // view receives the same value without prior setup.
-                                if (!Exists(r2Path))
+                                if (!Exists(mirrorPath))
                                 {
-                                    BaseKey?.CreateSubKey(r2Path);
+                                    BaseKey?.CreateSubKey(mirrorPath);
                                 }
-                                using RegistryKey? secondHive = BaseKey?.OpenSubKey(r2Path, true);
+                                using RegistryKey? secondHive = BaseKey?.OpenSubKey(mirrorPath, true);
                                 secondHive?.SetValue(key, obj);
                             }
                             else
                             {
                                 // Fuer 32-Bit-Pfad: auch 64-Bit-Pfad schreiben
-                                r2Path = path.Replace(@"SOFTWARE\WOW6432Node\", @"SOFTWARE\");
-                                if (!Exists(r2Path))
+                                mirrorPath = path.Replace(@"SOFTWARE\WOW6432Node\", @"SOFTWARE\");
+                                if (!Exists(mirrorPath))
                                 {
-                                    BaseKey?.CreateSubKey(r2Path);
+                                    BaseKey?.CreateSubKey(mirrorPath);
                                 }
-                                using RegistryKey? secondHive = BaseKey?.OpenSubKey(r2Path, true);
+                                using RegistryKey? secondHive = BaseKey?.OpenSubKey(mirrorPath, true);
                                 secondHive?.SetValue(key, obj);
                             }
                         }

@@ -79,7 +79,7 @@ public class IntelligentErrorHandler : IErrorHandler
             var mostCommonException = GetMostCommonException();
             // This is the share of handled errors whose result allowed continuing. For example, 3
             // of 4 gives 0.75, and it is 0 when nothing has been handled yet.
-            var successRate = _totalErrors > 0 ? (double)_recoveredErrors / _totalErrors : 0;
+            var recoveryRate = _totalErrors > 0 ? (double)_recoveredErrors / _totalErrors : 0;
             
             return new ErrorStatistics(
                 TotalErrors: _totalErrors,
@@ -87,7 +87,7 @@ public class IntelligentErrorHandler : IErrorHandler
                 FatalErrors: _fatalErrors,
                 LastError: _lastError,
                 MostCommonExceptionType: mostCommonException,
-                RecoveryRate: successRate
+                RecoveryRate: recoveryRate
             );
         }
     }

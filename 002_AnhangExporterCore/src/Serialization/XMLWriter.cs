@@ -15,7 +15,6 @@ public static class XMLWriter
     {
         try
         {
-            var xs = new XmlSerializer(typeof(T));
             var (success, xml, info) = Serialize(element);
             if (success)
             {

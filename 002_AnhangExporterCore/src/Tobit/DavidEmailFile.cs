@@ -31,9 +31,9 @@ public class DavidEmailFile
         Directory = directory;
 
         // If loading fails, Attachements keeps its empty default.
-        if (load && GetFileAttachements() is var result2 && result2.Item1)
+        if (load && GetFileAttachements() is var result && result.Item1)
         {
-            Attachements = result2.Item2;
+            Attachements = result.Item2;
         }
     }
 
@@ -47,7 +47,7 @@ public class DavidEmailFile
         var nextoffset = 111;
         // The empty first entry makes names[i] match attachment index i, because index 0 belongs
         // to the ".$00" index file itself.
-        var l = new List<string> { "" };
+        var names = new List<string> { "" };
 
         var filepath = Path.Combine(this.Directory, this.Id + ".$00");
         if (!File.Exists(filepath))
@@ -65,29 +65,29 @@ public class DavidEmailFile
                 break;
             }
 
-            var lst = new List<byte>();
+            var nameBytes = new List<byte>();
             while (sum < datContent.Length && datContent[sum] != 0)
             {
-                lst.Add(datContent[sum]);
+                nameBytes.Add(datContent[sum]);
                 sum++;
             }
 
             // Convert with explicit codepage
-            string name = Encoding.GetEncoding("IBM437").GetString(lst.ToArray());
+            string name = Encoding.GetEncoding("IBM437").GetString(nameBytes.ToArray());
 
             // Remove weird characters
             name = Regex.Replace(name, @"[^\u0020-\u007A]+", string.Empty);
             name = Regex.Replace(name, @"[\u0040]+[\u0022]+[\u002A]+[\u002F]+", string.Empty);
 
-            l.Add(name);
-            nextoffset = 123 - lst.Count;
+            names.Add(name);
+            nextoffset = 123 - nameBytes.Count;
             // The next record starts 123 minus the name's byte count after the terminator, so
             // records are 208 bytes apart: a 5-byte name at 85 ends at 90, and the next search
             // starts at 208, reading from 293.
             position = sum + nextoffset;
         }
 
-        return (true, l.ToArray(), "");
+        return (true, names.ToArray(), "");
     }
 
     /// <summary>
