@@ -92,10 +92,10 @@ namespace AnhangExporter.Service
 
                                     //Prüfen ob die Anhaltenden Einstellung zur Aktuellen Lizenz passen
                                     var settings = CheckSettings(_generalLogger, job.Settings);
-                                    var j = CheckJob(job, settings);
+                                    var checkedJob = CheckJob(job, settings);
 
                                     job.Log?.Information($"[Worker: {Identifier}] Prüfe {job.TobitId}");
-                                    var results = await Export(j, settings);
+                                    var results = await Export(checkedJob, settings);
                                     job.Log?.Information($"[Worker: {Identifier}] Prüfung abgeschlossen {job.TobitId}");
 
                                     //Prüfen ob Email verschickt werden soll
@@ -178,11 +178,11 @@ namespace AnhangExporter.Service
                 // If every entry is blank, the list stays unchanged.
                 if (settings.ExportFileTypes?.Count > 1)
                 {
-                    var e = settings.ExportFileTypes.Where(x => !string.IsNullOrWhiteSpace(x)).FirstOrDefault();
-                    if (!string.IsNullOrWhiteSpace(e))
+                    var firstType = settings.ExportFileTypes.Where(x => !string.IsNullOrWhiteSpace(x)).FirstOrDefault();
+                    if (!string.IsNullOrWhiteSpace(firstType))
                     {
-                        log.Error($"[Worker: {Identifier}] Es wird nur der erste Export Typ exportiert: {e}");
-                        settings.ExportFileTypes = new List<string>() { e };
+                        log.Error($"[Worker: {Identifier}] Es wird nur der erste Export Typ exportiert: {firstType}");
+                        settings.ExportFileTypes = new List<string>() { firstType };
                     }
                 }
 
@@ -312,9 +312,7 @@ namespace AnhangExporter.Service
             if (!File.Exists(path))
                 File.WriteAllText(path, string.Empty);
 
-            var writtenFiles = WrittenFile.ReadFromFile(path);
-
-            return writtenFiles;
+            return WrittenFile.ReadFromFile(path);
         }
 
         private bool AddWrittenFile(AnhangExporterSettings settings, CheckPfad pfade, WrittenFile file)
@@ -327,9 +325,7 @@ namespace AnhangExporter.Service
             if (!File.Exists(path))
                 File.WriteAllText(path, string.Empty);
 
-            var result = XMLWriter.ListAppend(file, path);
-
-            return result.Item1;
+            return XMLWriter.ListAppend(file, path).Item1;
         }
 
         /// <summary>
@@ -360,13 +356,13 @@ namespace AnhangExporter.Service
             }
 
             //Prüft ob die Index Datei gesperrt ist
-            bool file = await FileExtension.LoopWait(
+            bool indexFileUnlocked = await FileExtension.LoopWait(
                     () => !FileExtension.IsFileLocked(indexFile),
                     repetitions: _serviceOptions.Value?.LockedRepetitions ?? 10, timemoutMs: _serviceOptions.Value?.LockedTimeout ?? 100)
                 .ConfigureAwait(false);
             // If the index file is still locked after all retries, the whole mail fails with a
             // single error result, and no attachment is processed.
-            if (!file)
+            if (!indexFileUnlocked)
             {
                 job.Log?.Error($"[Worker: {this.Identifier}] [{job.TobitId}] Email kann nicht exportiert werden, die Index Datei ({indexFile}) ist gesperrt!");
                 results.Add(new ExportResult(false, $"{job.TobitId} Email kann nicht exportiert werden, die Index Datei ({indexFile}) ist gesperrt!"));
@@ -395,13 +391,13 @@ namespace AnhangExporter.Service
                 }
 
                 //Wartet bis die Anhang Datei nicht mehr gesperrt ist
-                bool fileLocked = await FileExtension.LoopWait(
+                bool attachmentUnlocked = await FileExtension.LoopWait(
                         () => !FileExtension.IsFileLocked(attachment.FileInfo?.FullName ?? ""),
                         repetitions: _serviceOptions.Value?.LockedRepetitions ?? 10, timemoutMs: _serviceOptions.Value?.LockedTimeout ?? 100)
                     .ConfigureAwait(false);
                 // A locked attachment fails only itself. The remaining attachments are still
                 // processed.
-                if (!fileLocked)
+                if (!attachmentUnlocked)
                 {
                     job.Log?.Error($"[Worker: {this.Identifier}] [{job.TobitId}] [{attachment.AttachementIndex}] Kann nicht exportiert werden, weil die Datei gesperrt ist!");
                     results.Add(new ExportResult(false, $"{job.TobitId} Email Anhang {attachment.AttachementIndex}({attachment.FileInfo?.FullName}) kann nicht exportiert werden, weil die Datei gesperrt ist!"));
@@ -512,8 +508,8 @@ namespace AnhangExporter.Service
                     // Every exported file is recorded in the XML log, which is what the duplicate
                     // check reads on later runs. A failed record adds an error result, but the
                     // copied file stays in place.
-                    var x = WrittenFile.FromDavidAttachement(attachment, exportedFile);
-                    if (job.Pfade is not null && !AddWrittenFile(job.Settings!, job.Pfade, x))
+                    var exportEntry = WrittenFile.FromDavidAttachement(attachment, exportedFile);
+                    if (job.Pfade is not null && !AddWrittenFile(job.Settings!, job.Pfade, exportEntry))
                     {
                         job.Log?.Error($"[Worker: {this.Identifier}] [{job.TobitId}] [{attachment.AttachementIndex}] Konnte die Datei nicht als Exportiert in das XML Verzeichnis schreiben");
                         results.Add(new ExportResult(false, $"{job.TobitId} Email Anhang {attachment.AttachementIndex}({attachment.FileInfo?.FullName}) konnte nicht in der XML Export Datei hinterlegt werden!"));

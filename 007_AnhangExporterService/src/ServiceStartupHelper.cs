@@ -144,15 +144,15 @@ namespace AnhangExporter.Service
                 // subfolders and files. Without the right to change this folder's ACL, an
                 // exception makes the method return false.
                 var security = dirInfo.GetAccessControl();
-                var serviceSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-                var serviceSid2 = new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null);
-                var serviceSid3 = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
+                var localSystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+                var localServiceSid = new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null);
+                var networkServiceSid = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
 
-                security.AddAccessRule(new FileSystemAccessRule(serviceSid, FileSystemRights.FullControl,
+                security.AddAccessRule(new FileSystemAccessRule(localSystemSid, FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-                security.AddAccessRule(new FileSystemAccessRule(serviceSid2, FileSystemRights.FullControl,
+                security.AddAccessRule(new FileSystemAccessRule(localServiceSid, FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-                security.AddAccessRule(new FileSystemAccessRule(serviceSid3, FileSystemRights.FullControl,
+                security.AddAccessRule(new FileSystemAccessRule(networkServiceSid, FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
 
                 dirInfo.SetAccessControl(security);

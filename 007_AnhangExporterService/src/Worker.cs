@@ -211,7 +211,7 @@ namespace AnhangExporter.Service
 
                     // Watchers are only created here. PruefeLizenzFeatures starts them according
                     // to the licence. Without a ServiceConfig the poll interval is 2000 ms.
-                    var watcher = new FSWatcher(pfad.Import ?? string.Empty, PfadLogger[pfad.Import ?? ""], _config.Value?.WatcherPollIntervalMs ?? 2000);
+                    var watcher = new FSWatcher(pfad.Import ?? string.Empty, PfadLogger[pfad.Import ?? ""], _config.Value?.WatcherPollIntervalMs ?? FSWatcher.DefaultPollIntervalMs);
                     watcher.FileCreated += (o, e) => Watcher_Created(o, e, pfad);
                     SystemWatchers.Add(watcher);
                 }
@@ -617,9 +617,9 @@ namespace AnhangExporter.Service
 
                 if (SystemWatchers.Count > 1)
                 {
-                    var geschwaerzt = _settings.Pfade.Skip(1).Select(p => p.Import);
+                    var ignoriert = _settings.Pfade.Skip(1).Select(p => p.Import);
                     Log.Error("Lizenzverstoss: Ohne PRO-Lizenz ist nur 1 Import-Pfad erlaubt, konfiguriert sind {Anzahl}. Es wird nur {Pfad} ueberwacht, ignoriert: {Ignoriert}",
-                              SystemWatchers.Count, _settings.Pfade[0].Import, string.Join("; ", geschwaerzt));
+                              SystemWatchers.Count, _settings.Pfade[0].Import, string.Join("; ", ignoriert));
                     // Watchers from index 1 on are stopped, but they stay in the list. A later run
                     // with a PRO licence starts them again in the loop at the end.
                     for (int i = 1; i < SystemWatchers.Count; i++)
@@ -815,10 +815,10 @@ namespace AnhangExporter.Service
                 }
 
                 // Wait for the specified interval (converted to milliseconds) or until cancellation is requested
-                var timeoutTriggered = CleanupThreadCancellationToken.WaitHandle.WaitOne(_settings.CleanupInterval * 60 * 1000);
+                var cancelled = CleanupThreadCancellationToken.WaitHandle.WaitOne(_settings.CleanupInterval * 60 * 1000);
                 
                 // Exit if cancellation was requested
-                if (timeoutTriggered)
+                if (cancelled)
                 {
                     // The WaitOne just above returns true only when the cleanup token is
                     // cancelled; after a timeout the loop runs the next pass. CleanupInterval is
@@ -1046,9 +1046,9 @@ namespace AnhangExporter.Service
                 // runs out. So true ends the loop on stop, and false runs the next check. The wait
                 // is in int milliseconds: 1 day is 86,400,000. At 25 days the product would pass
                 // int.MaxValue (2,147,483,647), so the day count must stay at 24 or below.
-                var timeoutTriggered = LicenseThreadCancellationToken.WaitHandle.WaitOne(_licenseIntervalDays * 24 * 60 * 60 * 1000);
+                var cancelled = LicenseThreadCancellationToken.WaitHandle.WaitOne(_licenseIntervalDays * 24 * 60 * 60 * 1000);
                 
-                if (timeoutTriggered)
+                if (cancelled)
                 {
                     break;
                 }
