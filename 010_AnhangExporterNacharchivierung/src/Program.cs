@@ -395,7 +395,7 @@ namespace AnhangExporter_Nacharchivierung
                         int arrayElementPosition = int.TryParse(fileExtension.Replace(".$", ""), System.Globalization.NumberStyles.HexNumber, null, out int index) ? index : int.MaxValue;
                         if (arrayElementPosition < metadatasOfEmlAsList.Count)
                         {
-                            metaFileName = metadatasOfEmlAsList.ToArray()[arrayElementPosition];
+                            metaFileName = metadatasOfEmlAsList[arrayElementPosition];
                         }
                         else if (arrayElementPosition == metadatasOfEmlAsList.Count)
                         {
@@ -547,9 +547,9 @@ namespace AnhangExporter_Nacharchivierung
 
             AnhangExporterSettings = settings!;
 
-            string arg1 = args.Length >= 1 ? args[0] : string.Empty;
+            string mode = args.Length >= 1 ? args[0] : string.Empty;
 
-            if (arg1 == "Tobit")
+            if (mode == "Tobit")
             {
                 try
                 {
@@ -593,7 +593,7 @@ namespace AnhangExporter_Nacharchivierung
             }
             
             //Emailprüfungen  
-            if (((errorAmount != 0) && AnhangExporterSettings.MailOnFail == 1) || AnhangExporterSettings.MailOnFail == 2)
+            if (((errorAmount != 0) && AnhangExporterSettings.MailOnFail == (int)Benachrichtigungsmails.beifehlern) || AnhangExporterSettings.MailOnFail == (int)Benachrichtigungsmails.immer)
             {
                 string msg = "<h1>AnhangExporter Nachprüfung abgeschlossen</h1><br/>";
                 msg += $"Anzahl nicht archivierter Anhänge: {missingAmount} | Automatisch rearchivierte: {rearchivedAmount} | Anzahl aufgetretener Fehler: {errorAmount}<br/><br/>";
@@ -616,7 +616,7 @@ namespace AnhangExporter_Nacharchivierung
                 msg += $"<br/><h2>Erfolg:</h2><br/><br/>";
                 msg += successBody;
                 msg += $"<br/>";
-                if (AnhangExporterSettings.MailOnFail == 1 || AnhangExporterSettings.MailOnFail == 2)
+                if (AnhangExporterSettings.MailOnFail == (int)Benachrichtigungsmails.beifehlern || AnhangExporterSettings.MailOnFail == (int)Benachrichtigungsmails.immer)
                 {
                     Mail("AnhangExporter Nacharchivierung", msg);
                 }
@@ -628,7 +628,7 @@ namespace AnhangExporter_Nacharchivierung
         {
             if (AnhangExporterSettings.SendEmails)
             {
-                if (AnhangExporterSettings.MailOnFail == 1 || AnhangExporterSettings.MailOnFail == 2)
+                if (AnhangExporterSettings.MailOnFail == (int)Benachrichtigungsmails.beifehlern || AnhangExporterSettings.MailOnFail == (int)Benachrichtigungsmails.immer)
                 {
                     string fromAddress = !string.IsNullOrWhiteSpace(AnhangExporterSettings.FromEmail)
                         ? AnhangExporterSettings.FromEmail
@@ -672,8 +672,7 @@ namespace AnhangExporter_Nacharchivierung
             TobitManager manager = new TobitManager();
 
             manager.LoginOptions = DvLoginOptions.DV_LOGIN_WITH_TEMPLATES;
-            Account account = (Account)manager.Logon(AnhangExporterSettings.TobitServer, AnhangExporterSettings.Tobituser, AnhangExporterSettings.Tobitpasswort, "", "", "AUTH");
-            return account;
+            return (Account)manager.Logon(AnhangExporterSettings.TobitServer, AnhangExporterSettings.Tobituser, AnhangExporterSettings.Tobitpasswort, "", "", "AUTH");
         }
 
         public static List<TobitArchiveEntry> GetEmails(DateTime date, Archive oArchive)
