@@ -1,4 +1,3 @@
-using License.UI.Error;
 using System;
 
 namespace License.UI.Error
@@ -15,8 +14,7 @@ namespace License.UI.Error
     {
         public void Handle(Error data, Exception ex)
         {
-            var body = data.Body(ex);
-            Console.WriteLine($"[{data.Type}] - {data.Header} : {body}");
+            Console.WriteLine($"[{data.Type}] - {data.Header} : {data.Body(ex)}");
         }
     }
 }
