@@ -51,8 +51,7 @@ public static class DotNetChecker
 
         // Any folder named 10.* counts as installed; patch level and folder contents are not
         // checked.
-        var dirs = Directory.GetDirectories(sharedDir, RequiredMajorVersion + "*");
-        return dirs.Length > 0;
+        return Directory.GetDirectories(sharedDir, RequiredMajorVersion + "*").Length > 0;
     }
 
     /// <summary>
