@@ -21,7 +21,7 @@ public class ServiceTests : IClassFixture<LicenseServer>
     private static string InstallService(string root, string settingsJson)
     {
         var config = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name;
-        var built = Path.Combine(LicenseServer.RepoRoot, "007_AnhangExporterService", "bin", config, "net48");
+        var built = Path.Combine(LicenseServer.RepoRoot, "AnhangExporter.Service", "bin", config, "net48");
         var app = Path.Combine(root, "app");
         Directory.CreateDirectory(app);
         foreach (var file in Directory.GetFiles(built).Where(f => !f.EndsWith("settings.json")))
