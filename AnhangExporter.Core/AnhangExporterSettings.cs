@@ -91,22 +91,22 @@ namespace AnhangExporter.Core
             {
                 // Same subkey and value name as in Save and Exists; changing one means changing
                 // all three.
-                var r = RegistryData.Read<AnhangExporterSettings>(
+                var read = RegistryData.Read<AnhangExporterSettings>(
                     path: @"SOFTWARE\AnhangExporter",
                     key: "Settings",
                     type: RegistrySettingsType.JSON);
 
                 // A successful read that yields null still counts as success and returns defaults,
                 // so callers never receive a null settings object.
-                if (r.Success)
+                if (read.Success)
                 {
-                    // r.Value kann bei JSON null sein
-                    return (true, r.Value ?? new AnhangExporterSettings(), "Einstellungen erfolgreich geladen");
+                    // read.Value kann bei JSON null sein
+                    return (true, read.Value ?? new AnhangExporterSettings(), "Einstellungen erfolgreich geladen");
                 }
                 else
                 {
                     // Wert fehlt -> Default
-                    return (false, new AnhangExporterSettings(), r.Message);
+                    return (false, new AnhangExporterSettings(), read.Message);
                 }
             }
             catch (Exception ex)
@@ -124,7 +124,7 @@ namespace AnhangExporter.Core
         {
             try
             {
-                var r = RegistryData.Write(
+                var written = RegistryData.Write(
                     element: settings,
                     path: @"SOFTWARE\AnhangExporter",
                     key: "Settings",
@@ -132,9 +132,9 @@ namespace AnhangExporter.Core
 
                 // Success only when RegistryData reports it; otherwise its message is passed
                 // through unchanged.
-                return r.Success
+                return written.Success
                     ? (true, "Erfolgreich gespeichert")
-                    : (false, r.Message);
+                    : (false, written.Message);
             }
             catch (Exception ex)
             {
