@@ -178,11 +178,11 @@ namespace AnhangExporter.Service
                 // If every entry is blank, the list stays unchanged.
                 if (settings.ExportFileTypes?.Count > 1)
                 {
-                    var firstType = settings.ExportFileTypes.Where(x => !string.IsNullOrWhiteSpace(x)).FirstOrDefault();
-                    if (!string.IsNullOrWhiteSpace(firstType))
+                    var e = settings.ExportFileTypes.Where(x => !string.IsNullOrWhiteSpace(x)).FirstOrDefault();
+                    if (!string.IsNullOrWhiteSpace(e))
                     {
-                        log.Error($"[Worker: {Identifier}] Es wird nur der erste Export Typ exportiert: {firstType}");
-                        settings.ExportFileTypes = new List<string>() { firstType };
+                        log.Error($"[Worker: {Identifier}] Es wird nur der erste Export Typ exportiert: {e}");
+                        settings.ExportFileTypes = new List<string>() { e };
                     }
                 }
 

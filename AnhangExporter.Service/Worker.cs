@@ -617,9 +617,9 @@ namespace AnhangExporter.Service
 
                 if (SystemWatchers.Count > 1)
                 {
-                    var ignoriert = _settings.Pfade.Skip(1).Select(p => p.Import);
+                    var geschwaerzt = _settings.Pfade.Skip(1).Select(p => p.Import);
                     Log.Error("Lizenzverstoss: Ohne PRO-Lizenz ist nur 1 Import-Pfad erlaubt, konfiguriert sind {Anzahl}. Es wird nur {Pfad} ueberwacht, ignoriert: {Ignoriert}",
-                              SystemWatchers.Count, _settings.Pfade[0].Import, string.Join("; ", ignoriert));
+                              SystemWatchers.Count, _settings.Pfade[0].Import, string.Join("; ", geschwaerzt));
                     // Watchers from index 1 on are stopped, but they stay in the list. A later run
                     // with a PRO licence starts them again in the loop at the end.
                     for (int i = 1; i < SystemWatchers.Count; i++)
@@ -1046,9 +1046,9 @@ namespace AnhangExporter.Service
                 // runs out. So true ends the loop on stop, and false runs the next check. The wait
                 // is in int milliseconds: 1 day is 86,400,000. At 25 days the product would pass
                 // int.MaxValue (2,147,483,647), so the day count must stay at 24 or below.
-                var cancelled = LicenseThreadCancellationToken.WaitHandle.WaitOne(_licenseIntervalDays * 24 * 60 * 60 * 1000);
+                var timeoutTriggered = LicenseThreadCancellationToken.WaitHandle.WaitOne(_licenseIntervalDays * 24 * 60 * 60 * 1000);
                 
-                if (cancelled)
+                if (timeoutTriggered)
                 {
                     break;
                 }
